@@ -1,0 +1,24 @@
+using System;
+using System.Net;
+using System.Net.Http.Headers;
+using DalnoTro.ClientApiSdk.Models;
+using Newtonsoft.Json;
+
+namespace DalnoTro.ClientApiSdk.Exceptions.Parsed
+{
+    /// <summary>
+    /// Mapped from server error code 1006.
+    /// </summary>
+    [Serializable]
+    public class UserAlreadyExistsException : ParsedServerException
+    {
+        public UserAlreadyExistsException()
+        {
+        }
+        
+        public UserAlreadyExistsException(HttpStatusCode httpStatusCode, HttpResponseHeaders httpResponseHeaders, string httpResponseBody, 
+            Error error) : base(httpStatusCode, httpResponseHeaders, httpResponseBody, error)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace LorbeRel.Teams.Authentication.LoginMethods.Azure
+{
+    public partial class AzureLoginView
+    {
+        public AzureLoginView()
+        {
+        }
+    }
+}

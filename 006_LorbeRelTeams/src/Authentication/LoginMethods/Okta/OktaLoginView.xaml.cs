@@ -1,0 +1,9 @@
+namespace LorbeRel.Teams.Authentication.LoginMethods.Okta
+{
+    public partial class OktaLoginView
+    {
+        public OktaLoginView()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace LorbeRel.Teams.Mfa.Enable
+{
+    public partial class EnableMfaRecoveryCodesView : UserControl
+    {
+        public EnableMfaRecoveryCodesView()
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using LorbeRel.Teams.Domain.Navigation;
+using LorbeRel.Teams.General.Screens;
+
+namespace LorbeRel.Teams.Mfa.Enable
+{
+    public partial class EnableMfaSmsPhoneNumberView : UserControl
+    {
+        public EnableMfaSmsPhoneNumberView()
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace LorbeRel.Teams.Domain.Analytics.Requests
+{
+    /// <summary>
+    /// Logout event for a sign-out the user asked for.
+    /// </summary>
+    public class LogoutByUser : AnalyticEventBase
+    {
+        public override string Category => Analytics.Category.Account;
+        public override string Action => AppAction.LogOut;
+        public override string Label => "Logout initiated by user";
+    }
+}

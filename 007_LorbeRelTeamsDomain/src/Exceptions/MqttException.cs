@@ -1,0 +1,15 @@
+using System;
+
+namespace LorbeRel.Teams.Domain.Exceptions
+{
+    /// <summary>
+    /// The message is copied from the inner exception.
+    /// </summary>
+    public class MqttException : DomainException
+    {
+        public MqttException(Exception innerException, Action<string, Exception> logAction)
+            : base(innerException, logAction)
+        {
+        }
+    }
+}

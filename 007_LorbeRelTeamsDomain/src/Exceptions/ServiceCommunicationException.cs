@@ -1,0 +1,15 @@
+using System;
+
+namespace LorbeRel.Teams.Domain.Exceptions
+{
+    /// <summary>
+    /// The message is copied from the inner exception.
+    /// </summary>
+    public class ServiceCommunicationException : DomainException
+    {
+        public ServiceCommunicationException(Exception innerException, Action<string, Exception> logAction)
+            : base(innerException, logAction)
+        {
+        }
+    }
+}

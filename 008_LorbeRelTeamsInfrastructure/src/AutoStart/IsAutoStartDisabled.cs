@@ -1,0 +1,6 @@
+namespace LorbeRel.Teams.Infrastructure.AutoStart
+{
+    public class IsAutoStartDisabled
+    {
+    }
+}

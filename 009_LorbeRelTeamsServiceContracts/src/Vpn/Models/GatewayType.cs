@@ -1,0 +1,8 @@
+namespace LorbeRel.Teams.ServiceContracts.Vpn.Models
+{
+    public enum GatewayType 
+    {
+        Shared,
+        Private
+    }
+}

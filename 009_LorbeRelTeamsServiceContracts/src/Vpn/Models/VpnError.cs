@@ -1,0 +1,15 @@
+namespace LorbeRel.Teams.ServiceContracts.Vpn.Models
+{
+    public enum VpnError
+    {
+        // Other VPN error
+        Other,
+
+        // VPN authentication error
+        AuthenticationError,
+
+        // Mandatory certificate missing in system
+        CertificateMissingInSystem,
+    }
+
+}

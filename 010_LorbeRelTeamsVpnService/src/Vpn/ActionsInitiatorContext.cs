@@ -1,0 +1,7 @@
+namespace LorbeRel.Teams.VpnService.Vpn
+{
+    public class ActionsInitiatorContext
+    {
+        public string LastInitiatorWindowsUsername { get; set; }
+    }
+}
