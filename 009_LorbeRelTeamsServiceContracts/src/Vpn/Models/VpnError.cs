@@ -10,6 +10,9 @@ namespace LorbeRel.Teams.ServiceContracts.Vpn.Models
 
         // Mandatory certificate missing in system
         CertificateMissingInSystem,
+
+        // The key of the connection config is malformed
+        MalformedKey,
     }
 
 }
