@@ -2,6 +2,7 @@ using DalnoTro.ClientApiSdk.Extensions.Authentication;
 using DalnoTro.ClientApiSdk.Extensions.Custom;
 using DalnoTro.ClientApiSdk.Extensions.Exceptions;
 using DalnoTro.ClientApiSdk.Extensions.TokensStorage;
+using DalnoTro.ClientApiSdk.Managers;
 using DalnoTro.ClientApiSdk.Managers.Authentication;
 using DalnoTro.ClientApiSdk.Managers.Ip;
 using DalnoTro.ClientApiSdk.Managers.ServerBundles;

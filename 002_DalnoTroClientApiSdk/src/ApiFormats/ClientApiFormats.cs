@@ -1,3 +1,5 @@
+using DalnoTro.ClientApiSdk.Extensions.Serialization;
+
 namespace DalnoTro.ClientApiSdk.ApiFormats
 {
     /// <summary>
