@@ -66,7 +66,7 @@ namespace LorbeRel.Teams.Domain.Gateways
                 // update that expired the data. In that case the API is not called again.
                 if (_gateways == null)
                 {
-                    await LoadFromApi();
+                    await LoadFromApi(default);
                 }
             }
             catch (DomainException)

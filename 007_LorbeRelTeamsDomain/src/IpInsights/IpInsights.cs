@@ -2,6 +2,7 @@ using System;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
+using DalnoTro.Utils;
 using LorbeRel.Teams.Domain.Api;
 using LorbeRel.Teams.Domain.Api.Models;
 using LorbeRel.Teams.Domain.Events;

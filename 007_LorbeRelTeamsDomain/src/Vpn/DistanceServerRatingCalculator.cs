@@ -51,6 +51,6 @@ namespace LorbeRel.Teams.Domain.Vpn
             return (int) ((_ipInsight.Coordinates.Value.GetDistanceTo(s.GeoCoordinate.Value) / 1000 / 100));
         }
 
-        private bool HaveOurCoordinates() => _ipInsight?.Coordinates != null;
+        private bool HaveOurCoordinates() => _ipInsight != null && _ipInsight.Coordinates.HasValue;
     }
 }

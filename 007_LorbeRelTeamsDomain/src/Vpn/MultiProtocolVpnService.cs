@@ -50,7 +50,7 @@ namespace LorbeRel.Teams.Domain.Vpn
             // Disconnected and every adapter is disconnected.
             if (!_serviceCredentials.HasValue)
             {
-                OnStateChanged?.Invoke(this, new VpnStateEventArgs(VpnState.Disconnected, true));
+                OnStateChanged?.Invoke(this, new VpnStateEventArgs(VpnState.Disconnected, true, Option<VpnStateGatewayInfo>.None));
                 await Disconnect();
                 return;
             }

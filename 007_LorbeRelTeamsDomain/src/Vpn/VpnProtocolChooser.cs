@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using DalnoTro.Utils;
 using LorbeRel.Teams.Domain.Api.Models;
 using LorbeRel.Teams.Domain.Events;
+using LorbeRel.Teams.Domain.Exceptions;
 using LorbeRel.Teams.Domain.Log;
 using LorbeRel.Teams.Domain.Settings.Protocol;
 using LorbeRel.Teams.Domain.Vpn.Events;
@@ -41,10 +42,27 @@ namespace LorbeRel.Teams.Domain.Vpn
         }
 
         /// <summary>
-        /// Wraps back to the start of the list. A list must already be prepared, or this throws.
+        /// Prepares the try order for the current setting, keeping only the protocols the
+        /// gateway's servers offer. The next MoveToNext points at its first entry.
+        /// </summary>
+        public IVpnProtocolChooser Reset(IEnumerable<VpnTechnology> availableServerVpnProtocols)
+        {
+            _preparedList = GetListForCurrentSetting().Where(availableServerVpnProtocols.Contains).ToArray();
+            _index = -1;
+            return this;
+        }
+
+        /// <summary>
+        /// Wraps back to the start of the list. A list must already be prepared, or this throws;
+        /// an empty one throws NoValidServersException.
         /// </summary>
         public IVpnProtocolChooser MoveToNext()
         {
+            if (_preparedList!.Length == 0)
+            {
+                throw new NoValidServersException("No server of the gateway offers a protocol allowed by the current setting", _log.Error);
+            }
+
             if (++_index >= _preparedList!.Length)
             {
                 _index = 0;

@@ -168,8 +168,9 @@ namespace LorbeRel.Teams.Domain.Vpn
                 return serversLeft;
             }
 
-            // The protocol has no servers at all. The chooser is restarted and the search
-            // recurses. If the gateway has no servers, this recursion has nothing to stop it.
+            // The protocol has no servers at all. The chooser is restarted with the protocols the
+            // gateway offers and the search recurses; with none offered, the chooser throws
+            // NoValidServersException.
             _vpnProtocolChooser.Reset(CurrentGateway.Servers.Select(s => s.Technology).Distinct());
             return GetRemainingNextProtocolServers();
         }

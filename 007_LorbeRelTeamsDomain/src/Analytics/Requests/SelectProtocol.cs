@@ -13,7 +13,7 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
         {
             switch (selectedProtocol)
             {
-                case VpnProtocolSetting.Auto:
+                case VpnProtocolSetting.Automatic:
                     Label = $"Selected Automatic";
                     return;
                 case VpnProtocolSetting.IkeV2:

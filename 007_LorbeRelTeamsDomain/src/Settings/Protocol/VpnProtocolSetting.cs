@@ -1,11 +1,11 @@
 namespace LorbeRel.Teams.Domain.Settings.Protocol
 {
     /// <summary>
-    /// Auto is 0, the enum default.
+    /// Automatic is 0, the enum default.
     /// </summary>
     public enum VpnProtocolSetting
     {
-        Auto,
+        Automatic,
         IkeV2,
         OpenVpnUdp, 
         OpenVpnTcp

@@ -32,7 +32,7 @@ namespace LorbeRel.Teams.Domain.Settings.Protocol
         {
             switch (s)
             {
-                case VpnProtocolSetting.Auto:
+                case VpnProtocolSetting.Automatic:
                     return "Automatic";
                 case VpnProtocolSetting.IkeV2:
                     return "IKEv2";

@@ -67,7 +67,7 @@ namespace LorbeRel.Teams.Domain.Settings.Protocol
         {
             return _currentConnection.ActiveGateway.HasValue &&
                    _currentConnection.ActiveGateway.Value.Servers.Any(s =>
-                       newVpnProtocolSetting == VpnProtocolSetting.Auto ||
+                       newVpnProtocolSetting == VpnProtocolSetting.Automatic ||
                        s.Technology == newVpnProtocolSetting.ToVpnTechnology());
         }
 
