@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -21,11 +20,6 @@ namespace LorbeRel.Teams.Domain.Events
         /// </summary>
         public async Task Publish(object message)
         {
-            if (message == null)
-            {
-                throw new ArgumentNullException(nameof(message));
-            }
-
             IListen[] subscribers;
             lock (_lock)
             {
