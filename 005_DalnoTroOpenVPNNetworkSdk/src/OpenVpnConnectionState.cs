@@ -12,6 +12,7 @@ namespace DalnoTro.OpenVPNNetworkSdk
         Waiting,
         Auth,
         GetConfig,
-        AssignIp
+        AssignIp,
+        Unknown
     }
 }

@@ -23,6 +23,10 @@ namespace DalnoTro.OpenVPNNetworkSdk
         /// <para>x86</para>
         /// <para>ARM32.</para>
         /// </summary>
-        UnsupportedArchitecture
+        UnsupportedArchitecture,
+        /// <summary>
+        /// A key or certificate in the connection configuration could not be read
+        /// </summary>
+        MalformedKey
     }
 }

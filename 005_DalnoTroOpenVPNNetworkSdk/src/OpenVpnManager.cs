@@ -29,6 +29,17 @@ namespace DalnoTro.OpenVPNNetworkSdk
         private readonly OpenVpnDriver<T> _openVpnDriver;
         private readonly TaskQueue _taskQueue;
         private readonly TapAdapter _tapAdapter;
+
+        /// <summary>
+        /// Constructs the manager with its management interface client over TCP.
+        /// </summary>
+        /// <param name="openVpnOptions">OpenVPN options.</param>
+        /// <param name="logAction">Optional log action.</param>
+        /// <param name="logErrorAction">Optional error log action.</param>
+        public OpenVpnManager(OpenVpnOptions openVpnOptions, Action<string> logAction = null, Action<string, Exception> logErrorAction = null)
+            : this(openVpnOptions, new ResilientTcpManagementClient(new TcpManagementClient(), logAction), logAction, logErrorAction)
+        { }
+
         internal OpenVpnManager(OpenVpnOptions openVpnOptions, IManagementStream managementStream,
             Action<string> logAction = null, Action<string, Exception> logErrorAction = null)
         {
