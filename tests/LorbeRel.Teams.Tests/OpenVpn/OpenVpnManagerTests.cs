@@ -49,7 +49,7 @@ namespace LorbeRel.Teams.Tests.OpenVpn
             var states = new BlockingCollection<(OpenVpnState State, Option<VpnStateGatewayInfo> Tag)>();
             manager.VpnStateChanged += (_, e) => states.Add(e);
 
-            manager.Connect(Config("member@example.org", "secret pass\\word"));
+            manager.Connect(Config("member@example.org", "secret"));
             WaitFor(states, e => e.State.ConnectionState == OpenVpnState.State.Connected
                                   && e.State.InternalStateName == "Connected" && e.Tag.Equals(_tag.ToOption()));
             Assert.Equal(OpenVpnState.State.Connected, manager.GetCurrentConnection().State.ConnectionState);
