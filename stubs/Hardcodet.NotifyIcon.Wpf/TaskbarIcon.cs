@@ -1,6 +1,7 @@
 // Stand-in for Hardcodet.NotifyIcon.Wpf 1.0.8 (assembly Hardcodet.Wpf.TaskbarNotification), written
 // from LorbeRel Teams' TrayIconView: the tray icon element that the view derives from in XAML. There is
-// no notification area here, so a balloon tip shows as a plain popup with its title and message.
+// no notification area here, so a balloon tip shows as a plain popup with its title and message. The
+// icon set from XAML (IconSource) is read from the application resource its image came from.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -18,7 +19,16 @@ namespace Hardcodet.Wpf.TaskbarNotification
         private readonly Popup _balloon = new Popup {StaysOpen = true};
         private bool _isDisposed;
 
+        public static readonly DependencyProperty IconSourceProperty = DependencyProperty.Register(
+            nameof(IconSource), typeof(ImageSource), typeof(TaskbarIcon), new FrameworkPropertyMetadata(null, OnIconSourceChanged));
+
         public Icon Icon { get; set; }
+
+        public ImageSource IconSource
+        {
+            get => (ImageSource) GetValue(IconSourceProperty);
+            set => SetValue(IconSourceProperty, value);
+        }
 
         public Popup TrayPopupResolved { get; } = new Popup();
 
@@ -44,6 +54,13 @@ namespace Hardcodet.Wpf.TaskbarNotification
                 Child = text
             };
             _balloon.IsOpen = true;
+        }
+
+        private static void OnIconSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((TaskbarIcon) d).Icon = e.NewValue is ImageSource source
+                ? new Icon(Application.GetResourceStream(new Uri(source.ToString())).Stream)
+                : null;
         }
 
         public void CloseBalloon()

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace LorbeRel.Teams.Main.Screens
+{
+    public partial class NewReleaseNotificationView : UserControl
+    {
+        public NewReleaseNotificationView()
+        {
+            InitializeComponent();
+        }
+    }
+}
