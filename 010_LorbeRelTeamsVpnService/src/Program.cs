@@ -28,7 +28,7 @@ namespace LorbeRel.Teams.VpnService
                 ServiceHostRunner.Run(args, sc =>
                 {
                     sc.UseAssemblyInfoForServiceInfo();
-                    sc.ServiceName("LorbeRel.Teams");
+                    sc.ServiceName("LorbeRel.Teams.VpnService");
                     sc.RunAsLocalSystem();
                     sc.StartAutomatically();
                     sc.Service<App>(c =>

@@ -5,7 +5,6 @@ using Autofac;
 using DalnoTro.IkeV2NetworkSdk;
 using DalnoTro.KillSwitchSdk;
 using DalnoTro.OpenVPNNetworkSdk;
-using DalnoTro.OpenVPNNetworkSdk.Advanced;
 using DalnoTro.Utils;
 using LorbeRel.Teams.ServiceContracts.Vpn.Models;
 using LorbeRel.Teams.VpnService.KillSwitch;
@@ -89,6 +88,7 @@ namespace LorbeRel.Teams.VpnService.Boot
             builder.RegisterType<KillSwitchManager>()
                 .WithParameter(new PositionalParameter(0, "TAP-LorbeRel Teams Windows Adapter V9"))
                 .WithParameter(new PositionalParameter(1, "LorbeRel Teams IKEv2 Connection"))
+                .WithParameter(new PositionalParameter(2, string.Empty))
                 .WithParameter(
                     (pi, cc) => pi.ParameterType == typeof(Action<string>),
                     (pi, cc) =>
@@ -136,10 +136,11 @@ namespace LorbeRel.Teams.VpnService.Boot
             // OpenVpnConnection
             // OpenVPN manager
             builder.RegisterType<OpenVpnOptions>()
-                .WithParameter(new PositionalParameter(0, "TAP-LorbeRel Teams Windows Adapter V9"))
-                .WithParameter(new PositionalParameter(1, "{25e5f784-3628-4951-8434-3eac5a96fb20}"))
+                .WithParameter(new PositionalParameter(0, "tapcalsatra"))
+                .WithParameter(new PositionalParameter(1, "TAP-LorbeRel Teams Windows Adapter V9"))
+                .WithParameter(new PositionalParameter(2, "{25e5f784-3628-4951-8434-3eac5a96fb20}"))
                 .WithParameter(new TypedParameter(typeof(int), OpenVpnConnectionRetryCount))
-                .WithParameter(new PositionalParameter(5, GetOpenVpnBinaryPath()))
+                .WithParameter(new PositionalParameter(6, GetOpenVpnBinaryPath()))
                 .SingleInstance();
             builder.RegisterType<OpenVpnManagerAdapter>()
                 .SingleInstance();

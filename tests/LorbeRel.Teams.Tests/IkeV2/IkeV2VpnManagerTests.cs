@@ -15,6 +15,7 @@ using Xunit;
 
 namespace LorbeRel.Teams.Tests.IkeV2
 {
+    [Collection("Machine state")]
     public class IkeV2VpnManagerTests
     {
         [Fact]

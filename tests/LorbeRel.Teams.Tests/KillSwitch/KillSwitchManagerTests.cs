@@ -11,6 +11,7 @@ namespace LorbeRel.Teams.Tests.KillSwitch
     /// Runs KillSwitchManager against the firewall library beside the assembly (off Windows, the
     /// stubs/winapi stand-in, whose blocked state is shared by the whole test process).
     /// </summary>
+    [Collection("Machine state")]
     public class KillSwitchManagerTests
     {
         private readonly List<string> _allowedPrograms = new List<string>

@@ -7,6 +7,7 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using DalnoTro.Utils;
 using static DalnoTro.OpenVPNNetworkSdk.OpenVpnState;
+using OpenVpnError = LorbeRel.Teams.ServiceContracts.Vpn.Models.OpenVpnError;
 
 namespace LorbeRel.Teams.VpnService.Vpn.OpenVpn
 {
@@ -30,7 +31,7 @@ namespace LorbeRel.Teams.VpnService.Vpn.OpenVpn
             _log = log;
 
             _openVpnManager.VpnStateChanged += (_, e) => _openVpnEventsCallback.CallStateChanged(Map(e), _actionsInitiatorContext.LastInitiatorWindowsUsername);
-            _openVpnManager.ErrorOccured += (_, e) => _openVpnEventsCallback.CallErrorOccured(Map(e), _actionsInitiatorContext.LastInitiatorWindowsUsername);
+            _openVpnManager.ErrorOccurred += (_, e) => _openVpnEventsCallback.CallErrorOccured(Map(e), _actionsInitiatorContext.LastInitiatorWindowsUsername);
         }
         
         public Task Connect(OpenVpnConnectionConfig connection, string initiatorWindowsUsername) =>
@@ -49,7 +50,7 @@ namespace LorbeRel.Teams.VpnService.Vpn.OpenVpn
                 }
             );
 
-        public Task<(VpnConnection vpnConnection, string lastInitiatorWindowsUsername)> GetCurrentConnection()
+        public Task<(VpnConnection connection, string lastInitiatorWindowsUsername)> GetCurrentConnection()
             => Task.FromResult((Map(_openVpnManager.GetCurrentConnection()), _actionsInitiatorContext.LastInitiatorWindowsUsername));
 
         public Task RegisterCallback()
@@ -95,6 +96,9 @@ namespace LorbeRel.Teams.VpnService.Vpn.OpenVpn
             {
                 case OpenVpnErrorType.Other:
                     return VpnError.Other;
+
+                case OpenVpnErrorType.AuthenticationError:
+                    return VpnError.AuthenticationError;
 
                 case OpenVpnErrorType.MalformedKey:
                     return VpnError.MalformedKey;
