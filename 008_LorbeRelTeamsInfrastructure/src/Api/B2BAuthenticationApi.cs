@@ -195,7 +195,7 @@ namespace LorbeRel.Teams.Infrastructure.Api
 
         public async Task SignOut()
         {
-            InvalidateTokens();
+            await InvalidateTokens();
             await Logout();
         }
         

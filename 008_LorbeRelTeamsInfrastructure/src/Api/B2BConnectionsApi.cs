@@ -49,7 +49,7 @@ namespace LorbeRel.Teams.Infrastructure.Api
                     {"device_name", connectionInfo.DeviceName},
                     {"device_identifier", connectionInfo.DeviceIdentifier},
                 })
-            }, cancellation: cancellation);
+            }, cancellationToken: cancellation);
         }
     }
 }

@@ -77,8 +77,8 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
         {
             switch (t)
             {
-                case Domain.Api.Models.GatewayType.Standard: return GatewayType.Standard;
-                case Domain.Api.Models.GatewayType.ProxyBridge: return GatewayType.ProxyBridge;
+                case Domain.Api.Models.GatewayType.Shared: return GatewayType.Shared;
+                case Domain.Api.Models.GatewayType.Private: return GatewayType.Private;
             }
 
             // Enum values added on either side without a case here end up in this exception rather
@@ -90,8 +90,8 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
         {
             switch (protocol)
             {
-                case Domain.Api.Models.VpnTechnology.OpenVpnUdp: return VpnTechnology.OpenVpnUdp;
-                case Domain.Api.Models.VpnTechnology.OpenVpnTcp: return VpnTechnology.OpenVpnTcp;
+                case Domain.Api.Models.VpnTechnology.OpenUdp: return VpnTechnology.OpenUdp;
+                case Domain.Api.Models.VpnTechnology.OpenTcp: return VpnTechnology.OpenTcp;
                 case Domain.Api.Models.VpnTechnology.IkeV2: return VpnTechnology.IkeV2;
                 // Unknown technologies are rejected so a connect request never reaches the service
                 // with an unmapped protocol.
@@ -116,8 +116,8 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
         {
             switch (t)
             {
-                case GatewayType.Standard: return Domain.Api.Models.GatewayType.Standard;
-                case GatewayType.ProxyBridge: return Domain.Api.Models.GatewayType.ProxyBridge;
+                case GatewayType.Shared: return Domain.Api.Models.GatewayType.Shared;
+                case GatewayType.Private: return Domain.Api.Models.GatewayType.Private;
             }
 
             throw new NotImplementedException($@"Got unknown {nameof(GatewayType)}: {t}.");
@@ -127,9 +127,9 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
         {
             switch (t)
             {
-                case VpnTechnology.OpenVpnUdp: return Domain.Api.Models.VpnTechnology.OpenVpnUdp;
+                case VpnTechnology.OpenUdp: return Domain.Api.Models.VpnTechnology.OpenUdp;
                 case VpnTechnology.IkeV2: return Domain.Api.Models.VpnTechnology.IkeV2;
-                case VpnTechnology.OpenVpnTcp: return Domain.Api.Models.VpnTechnology.OpenVpnTcp;
+                case VpnTechnology.OpenTcp: return Domain.Api.Models.VpnTechnology.OpenTcp;
             }
 
             throw new ArgumentException($"Got unknown {nameof(VpnTechnology)}: {t}.");

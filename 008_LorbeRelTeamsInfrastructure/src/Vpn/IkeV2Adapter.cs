@@ -71,7 +71,7 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
             catch (DomainException ex)
             {
                 OnErrorOccured?.Invoke(this, new VpnErrorEventArgs(
-                    VpnError.ConnectionFailed,
+                    VpnError.Other,
                     null,
                     ex.Message,
                     true,
@@ -131,8 +131,8 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
             switch (e)
             {
                 case ServiceContracts.Vpn.Models.VpnError.Other: return VpnError.Other;
-                case ServiceContracts.Vpn.Models.VpnError.ConnectionFailed: return VpnError.ConnectionFailed;
-                case ServiceContracts.Vpn.Models.VpnError.ConnectionTimedOut: return VpnError.ConnectionTimedOut;
+                case ServiceContracts.Vpn.Models.VpnError.AuthenticationError: return VpnError.AuthenticationError;
+                case ServiceContracts.Vpn.Models.VpnError.CertificateMissingInSystem: return VpnError.CertificateMissingInSystem;
             }
 
             throw new NotImplementedException($"Got unknown {nameof(VpnError)}: {e}.");

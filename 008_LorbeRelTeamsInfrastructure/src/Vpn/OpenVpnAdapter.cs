@@ -52,7 +52,7 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
         /// </summary>
         public bool CanConnect(VpnTechnology vpnProtocol)
         {
-            return vpnProtocol == VpnTechnology.OpenVpnUdp || vpnProtocol == VpnTechnology.OpenVpnTcp;
+            return vpnProtocol == VpnTechnology.OpenUdp || vpnProtocol == VpnTechnology.OpenTcp;
         }
         
         public async Task Connect(
@@ -73,7 +73,7 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
             catch (DomainException ex)
             {
                 OnErrorOccured?.Invoke(this, new VpnErrorEventArgs(
-                    VpnError.ConnectionFailed,
+                    VpnError.Other,
                     null,
                     ex.Message,
                     true,
@@ -121,9 +121,9 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
         {
             switch (protocol)
             {
-                case VpnTechnology.OpenVpnUdp:
+                case VpnTechnology.OpenUdp:
                     return TransportProtocol.Udp;
-                case VpnTechnology.OpenVpnTcp:
+                case VpnTechnology.OpenTcp:
                     return TransportProtocol.Tcp;
             }
 
@@ -152,8 +152,9 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
             switch (e)
             {
                 case ServiceContracts.Vpn.Models.VpnError.Other: return VpnError.Other;
-                case ServiceContracts.Vpn.Models.VpnError.ConnectionFailed: return VpnError.ConnectionFailed;
-                case ServiceContracts.Vpn.Models.VpnError.ConnectionTimedOut: return VpnError.ConnectionTimedOut;
+                case ServiceContracts.Vpn.Models.VpnError.AuthenticationError: return VpnError.AuthenticationError;
+                case ServiceContracts.Vpn.Models.VpnError.CertificateMissingInSystem: return VpnError.CertificateMissingInSystem;
+                case ServiceContracts.Vpn.Models.VpnError.MalformedKey: return VpnError.Other;
             }
 
             throw new NotImplementedException($"Got unknown {nameof(VpnError)}: {e}.");

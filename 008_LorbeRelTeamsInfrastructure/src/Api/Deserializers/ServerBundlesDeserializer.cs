@@ -55,7 +55,7 @@ namespace LorbeRel.Teams.Infrastructure.Api.Deserializers
 			return bundles
 				.Where(IsShared)
 				.SelectMany(x => ParseWithConnections(x.Bundles))
-				.Modify(x => x.Type = GatewayType.Country);
+				.Modify(x => x.Type = GatewayType.Shared);
 		}
 
 		private static bool IsShared(ServersBundle b) => b.Identifier == "countries";
@@ -104,12 +104,12 @@ namespace LorbeRel.Teams.Infrastructure.Api.Deserializers
 		{
 			switch (protocol)
 			{
-				case VpnProtocol.OpenVpnUdp:
-					return VpnTechnology.OpenVpnUdp;
-				case VpnProtocol.OpenVpnTcp:
-					return VpnTechnology.OpenVpnTcp;
-				case VpnProtocol.NordLynx:
-					return VpnTechnology.NordLynx;
+				case VpnProtocol.Ikev2Ipsec:
+					return VpnTechnology.IkeV2;
+				case VpnProtocol.OpenvpnUdp:
+					return VpnTechnology.OpenUdp;
+				case VpnProtocol.OpenvpnTcp:
+					return VpnTechnology.OpenTcp;
 				// Unmapped protocols become Unknown and are filtered out of the server list.
 				default:
 					return VpnTechnology.Unknown;
