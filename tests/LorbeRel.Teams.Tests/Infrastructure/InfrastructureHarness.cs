@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Autofac;
+using DalnoTro.ClientApiSdk;
+using DalnoTro.ClientApiSdk.Extensions.Authentication;
+using DalnoTro.ClientApiSdk.Extensions.Custom;
+using DalnoTro.ClientApiSdk.Extensions.Exceptions;
+using LorbeRel.Teams.Boot.Modules;
+using LorbeRel.Teams.Domain.Events;
+using LorbeRel.Teams.Domain.Log;
+using LorbeRel.Teams.Domain.Timer;
+using LorbeRel.Teams.Domain.User;
+using LorbeRel.Teams.Infrastructure.Api;
+using LorbeRel.Teams.Infrastructure.Api.Extensions;
+using LorbeRel.Teams.Infrastructure.Api.Handlers;
+using LorbeRel.Teams.Infrastructure.Api.Models;
+using LorbeRel.Teams.Infrastructure.ApiNotify;
+using LorbeRel.Teams.Infrastructure.Repository;
+using LorbeRel.Teams.Infrastructure.Updates;
+using LorbeRel.Teams.Tests.Domain;
+
+namespace LorbeRel.Teams.Tests.Infrastructure
+{
+    /// <summary>
+    /// 008's classes registered as 006's InfrastructureModule registers them (that module reads
+    /// WPF's SystemParameters and 006's StageMapper, so it cannot be linked here), with the
+    /// domain of DomainModule, the B2B API served by <see cref="ApiServer"/> on 127.0.0.1 and the
+    /// settings in a temporary LiteDB file.
+    /// </summary>
+    internal sealed class InfrastructureHarness : IDisposable
+    {
+        public readonly string UpdateChannel = "test-" + Guid.NewGuid().ToString("N");
+        public readonly ApiServer Server = new ApiServer();
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "lorberel-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly IContainer _container;
+        private readonly List<object> _published = new List<object>();
+
+        public InfrastructureHarness()
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterModule<DomainModule>();
+            builder.RegisterModule<EventAggregationAutoSubscriptionModule>();
+            builder.RegisterType<EventAggregator>().As<IEvents>().SingleInstance();
+            builder.RegisterInstance(new FakeLog()).As<ILog>();
+            builder.Register(_ => new FakeTimer()).As<ITimer>();
+
+            // From here on as InfrastructureModule.Load, with the hosts pointed at the test server.
+            builder.RegisterType<LiteDbRepository>().WithParameter(new TypedParameter(typeof(string), Path.Combine(Folder, "settings")))
+                .AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<Configuration>()
+                .WithParameter(new PositionalParameter(0, ""))
+                .WithParameter(new PositionalParameter(1, Server.Url))
+                .WithParameter(new PositionalParameter(2, Server.Url))
+                .SingleInstance();
+            builder.RegisterType<TokensStorageExtension>().AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<TokensRefreshExtension<TokensWith2Fa>>()
+                .WithParameter(new TypedParameter(typeof(Configuration), new Configuration("", "", Server.Url, null, 100)))
+                .SingleInstance();
+            builder.RegisterType<B2BExceptionMapExtension>().As<ExceptionMapExtension>().SingleInstance();
+            builder.RegisterType<MfaSetupTokenStorage>().SingleInstance();
+            builder.RegisterType<B2BHandlersFactory>().AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<B2BHandlersFactory>().WithParameter(new TypedParameter(typeof(bool), true))
+                .Named<ICustomHandlersFactory>("ForAuthentication").SingleInstance();
+            builder.RegisterType<B2BAuthenticationApi>()
+                .WithParameter((pi, cc) => pi.ParameterType == typeof(ICustomHandlersFactory), (pi, cc) => cc.ResolveNamed<ICustomHandlersFactory>("ForAuthentication"))
+                .AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<B2BGatewaysApi>().AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<B2BUserApi>().AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<B2BIpApi>().AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<B2BConnectionsApi>().AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<Uid>().AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<MqttNotificationsService>().AsImplementedInterfaces().SingleInstance();
+            builder.RegisterType<HttpClient>();
+            builder.RegisterType<FlareNetUpdater>()
+                .WithParameter(new PositionalParameter(0, Server.Url + "/win/latest/update.xml"))
+                .WithParameter(new PositionalParameter(3, UpdateChannel))
+                .AsImplementedInterfaces().SingleInstance();
+            _container = builder.Build();
+
+            Get<IEvents>().Subscribe(new Recorder(_published));
+        }
+
+        public T Get<T>() => _container.Resolve<T>();
+
+        public List<T> Published<T>()
+        {
+            lock (_published) return _published.OfType<T>().ToList();
+        }
+
+        /// <summary>
+        /// The app's start for what these tests use: the sign-in API listens for the device id,
+        /// which Uid publishes on Init.
+        /// </summary>
+        public async Task Start()
+        {
+            Get<Teams.Domain.Api.IB2BAuthenticationApi>();
+            // Uid is the last IInitAsync registered, so the one resolved.
+            await Get<IInitAsync>().Init();
+        }
+
+        public void Dispose()
+        {
+            _container.Dispose();
+            Server.Dispose();
+            foreach (var folder in new[] { Folder, Path.Combine(Path.GetTempPath(), "FlareNet", UpdateChannel) })
+            {
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+        }
+
+        private sealed class Recorder : IListen<object>
+        {
+            private readonly List<object> _published;
+            public Recorder(List<object> published) => _published = published;
+
+            public Task Handle(object e)
+            {
+                lock (_published) _published.Add(e);
+                return Task.CompletedTask;
+            }
+        }
+    }
+
+    internal sealed class ApiRequest
+    {
+        public string Line;
+        public NameValueCollection Query;
+        public NameValueCollection Headers;
+        public Dictionary<string, string> Form;
+    }
+
+    /// <summary>
+    /// Answers "METHOD /path" with what the test set for it, with an Expires header on each answer;
+    /// anything else gets a 404 carrying an error code (not retried).
+    /// </summary>
+    internal sealed class ApiServer : IDisposable
+    {
+        public static readonly DateTime Expires = new DateTime(2031, 2, 3, 4, 5, 6, DateTimeKind.Utc);
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly Dictionary<string, Func<ApiRequest, (int, string)>> _routes = new Dictionary<string, Func<ApiRequest, (int, string)>>();
+        private readonly List<ApiRequest> _requests = new List<ApiRequest>();
+
+        public ApiServer()
+        {
+            Url = $"http://127.0.0.1:{FreePort()}";
+            _listener.Prefixes.Add(Url + "/");
+            _listener.Start();
+            Task.Run(Serve);
+        }
+
+        public string Url { get; }
+
+        public ApiServer On(string line, int status, string body) => On(line, _ => (status, body));
+
+        public ApiServer On(string line, Func<ApiRequest, (int, string)> answer)
+        {
+            lock (_routes) _routes[line] = answer;
+            return this;
+        }
+
+        public List<ApiRequest> Requests(string line = null)
+        {
+            lock (_requests) return _requests.Where(r => line == null || r.Line == line).ToList();
+        }
+
+        public void Dispose() => _listener.Close();
+
+        public static int FreePort()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            return port;
+        }
+
+        private async Task Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception) { return; }
+
+                string body;
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    body = reader.ReadToEnd();
+                var request = new ApiRequest
+                {
+                    Line = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath,
+                    Query = context.Request.QueryString,
+                    Headers = context.Request.Headers,
+                    Form = body.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('='))
+                        .ToDictionary(p => WebUtility.UrlDecode(p[0]), p => WebUtility.UrlDecode(p[1]))
+                };
+                lock (_requests) _requests.Add(request);
+
+                Func<ApiRequest, (int, string)> answer;
+                lock (_routes) _routes.TryGetValue(request.Line, out answer);
+                var (status, responseBody) = answer?.Invoke(request) ?? (404, @"{""errors"": {""code"": 404404, ""message"": ""No such route""}}");
+                var bytes = Encoding.UTF8.GetBytes(responseBody);
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json";
+                context.Response.Headers["Expires"] = Expires.ToString("r");
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+    }
+}
