@@ -173,6 +173,59 @@ namespace LorbeRel.Teams.Tests.Infrastructure
             Assert.False(await _h.Get<ICurrentUserStateRepository>().Exists<B2BTokens>());
         }
 
+        [Fact]
+        public async Task MfaSetupBeforeASession_UsesTheSetupTokenUntilVerified()
+        {
+            _h.Server
+                .On("POST /v1/tokens", 403, @"{""errors"": {""code"": 1042, ""message"": ""Set up 2FA"", ""2fa_setup_token"": ""setup-1""}}")
+                .On("POST /v1/2fa/totp", 200, @"{""secret"": ""JBSWY3DP""}")
+                .On("POST /v1/2fa/totp/verify", 200, @"[""rc-1"", ""rc-2""]");
+            var userApi = _h.Get<IB2BUserApi>();
+
+            var thrown = await Assert.ThrowsAsync<MustSetupMfaException>(() => _h.Get<IUser>().Login("acme", "ann@acme.example", Secure("pa55")));
+            var secret = await userApi.GetTotpSecret();
+            var recoveryCodes = await userApi.VerifyTotp(secret, "123456");
+            await userApi.GetTotpSecret();
+
+            Assert.Equal(("setup-1", "JBSWY3DP"), (thrown.MfaSetupToken, secret));
+            Assert.Equal(new[] { "rc-1", "rc-2" }, recoveryCodes);
+            var verify = _h.Server.Requests("POST /v1/2fa/totp/verify").Single().Form;
+            Assert.Equal(("setup-1", "JBSWY3DP", "123456"), (verify["2fa_setup_token"], verify["secret"], verify["code"]));
+            Assert.Equal(new[] { true, false }, _h.Server.Requests("POST /v1/2fa/totp").Select(r => r.Form.ContainsKey("2fa_setup_token")));
+        }
+
+        [Fact]
+        public async Task IpInsightAndThreatBlockDns_AreRead()
+        {
+            await SignedIn();
+            _h.Server
+                .On("GET /v1/users/current/insights", 200, @"{""ip"": ""203.0.113.5"", ""country_code"": ""CZ"", ""protected"": true, ""latitude"": 50.1, ""longitude"": 14.4}")
+                .On("GET /v1/users/current/dns-servers", 200, @"{""primary_dns"": ""10.0.0.53""}");
+            var ipApi = _h.Get<IB2BIpApi>();
+
+            var insight = await ipApi.GetIpInsight();
+            var threatBlock = await ipApi.GetThreatBlockDns();
+
+            Assert.Equal(("203.0.113.5", "CZ", true), (insight.Ip, insight.CountryCode, insight.IsProtected));
+            Assert.Equal((50.1, 14.4), (insight.Coordinates.Value.Latitude, insight.Coordinates.Value.Longitude));
+            Assert.Equal(IPAddress.Parse("10.0.0.53"), threatBlock.Data.DnsServers.PrimaryDns.Value);
+            Assert.False(threatBlock.Data.DnsServers.SecondaryDns.HasValue);
+            Assert.Equal(ApiServer.Expires, threatBlock.ExpiresAt);
+        }
+
+        [Fact]
+        public async Task ConnectionInfo_IsSent()
+        {
+            await SignedIn();
+            _h.Server.On("POST /v1/connections", 200, "");
+
+            await _h.Get<IB2BConnectionsApi>().SendConnectionInfo(new ConnectionInfo("device-1", "DESK-1", VpnTechnology.OpenUdp, "10.0.7.2", IPAddress.Parse("172.16.0.9")));
+
+            var form = _h.Server.Requests("POST /v1/connections").Single().Form;
+            Assert.Equal(("10.0.7.2", "172.16.0.9", "openvpn-udp", "DESK-1", "device-1"),
+                (form["server_ip"], form["private_ip"], form["protocol"], form["device_name"], form["device_identifier"]));
+        }
+
         private async Task SignedIn()
         {
             _h.Get<IUser>();
