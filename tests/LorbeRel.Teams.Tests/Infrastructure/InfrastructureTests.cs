@@ -122,6 +122,7 @@ namespace LorbeRel.Teams.Tests.Infrastructure
             assembly.SetEntryPoint(main);
             assembly.Save(name.Name + ".exe");
             AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(folder, name.Name + ".exe"));
+            try { Directory.Delete(folder, true); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
         }
 
         /// <summary>
