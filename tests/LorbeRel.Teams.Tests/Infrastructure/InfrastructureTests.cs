@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Security.Authentication;
 using System.Threading.Tasks;
 using DalnoTro.Utils;
@@ -68,7 +67,7 @@ namespace LorbeRel.Teams.Tests.Infrastructure
                     <channel name=""{_h.UpdateChannel}""><version>999.1.0.0</version><title>Teams 999.1</title><description>Fixes</description><package>setup.exe</package></channel></updates>")
                 .On("GET /win/latest/setup.exe", 200, "the package");
             var updater = _h.Get<IUpdater>();
-            EnsureEntryAssembly();
+            EntryProgram.Ensure();
 
             var update = (await updater.GetUpdate()).Value;
             var again = await updater.GetUpdate();
@@ -102,28 +101,6 @@ namespace LorbeRel.Teams.Tests.Infrastructure
             }
         }
 
-        /// <summary>
-        /// The updater compares the feed with the program's version, that of the entry assembly.
-        /// xunit runs the tests in an application domain of its own, which has none; the first
-        /// program a domain executes becomes its entry assembly, so an empty one is run here.
-        /// </summary>
-        private static void EnsureEntryAssembly()
-        {
-            if (Assembly.GetEntryAssembly() != null)
-                return;
-            var folder = Path.Combine(Path.GetTempPath(), "lorberel-entry-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            var name = new AssemblyName("EntryProgram") { Version = new Version(2, 1, 0, 0) };
-            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Save, folder);
-            var program = assembly.DefineDynamicModule(name.Name, name.Name + ".exe").DefineType("Program");
-            var main = program.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(void), Type.EmptyTypes);
-            main.GetILGenerator().Emit(OpCodes.Ret);
-            program.CreateType();
-            assembly.SetEntryPoint(main);
-            assembly.Save(name.Name + ".exe");
-            AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(folder, name.Name + ".exe"));
-            try { Directory.Delete(folder, true); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
-        }
 
         /// <summary>
         /// Debian's mosquitto on a free loopback port, over TLS with a self-signed certificate made

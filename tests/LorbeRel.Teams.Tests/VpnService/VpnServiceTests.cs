@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Threading.Tasks;
@@ -42,7 +41,7 @@ namespace LorbeRel.Teams.Tests.VpnService
 
         public VpnServiceTests()
         {
-            EnsureEntryProgram();
+            EntryProgram.Ensure();
             var builder = new ContainerBuilder();
             builder.RegisterModule<ServiceModule>();
             builder.Register(_ => new LoggerConfiguration().CreateLogger()).SingleInstance();
@@ -143,25 +142,6 @@ namespace LorbeRel.Teams.Tests.VpnService
             }
         }
 
-        /// <summary>
-        /// ServiceModule finds the service's files beside the entry program, which xunit's
-        /// AppDomain lacks; the first program that ExecuteAssembly runs in a domain becomes its
-        /// entry, so an empty one is written beside the test assembly and run.
-        /// </summary>
-        private static void EnsureEntryProgram()
-        {
-            if (Assembly.GetEntryAssembly() != null)
-                return;
-            var folder = AppDomain.CurrentDomain.BaseDirectory;
-            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("VpnServiceTestsEntry"), AssemblyBuilderAccess.Save, folder);
-            var program = assembly.DefineDynamicModule("VpnServiceTestsEntry", "VpnServiceTestsEntry.exe").DefineType("Program");
-            var main = program.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(void), Type.EmptyTypes);
-            main.GetILGenerator().Emit(OpCodes.Ret);
-            program.CreateType();
-            assembly.SetEntryPoint(main);
-            assembly.Save("VpnServiceTestsEntry.exe");
-            AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(folder, "VpnServiceTestsEntry.exe"));
-        }
 
         private static void WithMachineRoots(Action<X509Store> action)
         {
