@@ -8,11 +8,7 @@ using DalnoTro.Utils;
 using LorbeRel.Teams.Domain.Analytics.Requests;
 using LorbeRel.Teams.Domain.Events;
 using LorbeRel.Teams.General.Screens;
-using LorbeRel.Teams.Infrastructure.Menu;
-using LorbeRel.Teams.Infrastructure.Menu.TrayIcon;
-using LorbeRel.Teams.OrganizationGateway.List;
 using LorbeRel.Teams.Shell;
-using LorbeRel.Teams.Shell.Analytics;
 
 namespace LorbeRel.Teams.Main
 {

@@ -33,6 +33,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using Module = Autofac.Module;
 using System.Windows;
 namespace LorbeRel.Teams.Boot.Modules
 {

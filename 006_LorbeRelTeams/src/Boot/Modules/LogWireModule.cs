@@ -6,6 +6,7 @@ using LorbeRel.Teams.Domain.Log;
 using System;
 using System.Linq;
 using System.Reflection;
+using Module = Autofac.Module;
 using ILog = LorbeRel.Teams.Domain.Log.ILog;
 namespace LorbeRel.Teams.Boot.Modules
 {

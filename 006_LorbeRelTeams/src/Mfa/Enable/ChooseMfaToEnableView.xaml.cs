@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using LorbeRel.Teams.Domain.Navigation;
 using LorbeRel.Teams.General.Screens;
 
 namespace LorbeRel.Teams.Mfa.Enable
