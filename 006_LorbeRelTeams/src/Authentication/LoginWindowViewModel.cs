@@ -141,7 +141,7 @@ namespace LorbeRel.Teams.Authentication
         {
             // The app method wins over SMS when both are offered. With neither, nothing is
             // published.
-            if (e.SupportedMfaList.Any(sm => sm.Method == Domain.Api.Models.MfaType.App))
+            if (e.SupportedMfaList.Any(sm => sm.Method == Domain.Api.Models.MfaType.Totp))
             {
                 await Events.Publish(new GoToMfaScreenCmd(MfaScreenType.LoginApp));
                 return;
@@ -213,11 +213,11 @@ namespace LorbeRel.Teams.Authentication
                 if (canClose && !_isUserLoggedIn)
                 {
                     _dialogs.Show(new GeneralDialogViewModel(
-                            titleExpression: () => Texts.ConfirmCloseApp,
-                            messageExpression: () => Texts.ConfirmCloseAppDescription,
-                            primaryButtonExpression: () => Texts.ButtonYes,
-                            secondaryButtonExpression: () => Texts.ButtonCancel,
-                            primaryAction: () => SyncTask.Run(() => _shutdown.Shutdown("Login window close"))));
+                            title: () => Texts.ConfirmCloseApp,
+                            description: () => Texts.ConfirmCloseAppDescription,
+                            primaryButtonText: () => Texts.ButtonYes,
+                            secondaryButtonText: () => Texts.ButtonCancel,
+                            primaryButtonAction: () => SyncTask.Run(() => _shutdown.Shutdown("Login window close"))));
                     callback(false);
                     return;
                 }

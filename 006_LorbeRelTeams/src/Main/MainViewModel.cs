@@ -207,7 +207,7 @@ namespace LorbeRel.Teams.Main
                 // Each list is replaced as a whole and keeps the distance order within it.
                 // Gateways of any other type go into neither list.
                 OrganizationGateways.Clear();
-                OrganizationGateways.AddRange(e.GatewaysOrderedByDistance.Where(g => g.Type == GatewayType.Organization));
+                OrganizationGateways.AddRange(e.GatewaysOrderedByDistance.Where(g => g.Type == GatewayType.Private));
 
                 SharedGateways.Clear();
                 SharedGateways.AddRange(e.GatewaysOrderedByDistance.Where(g => g.Type == GatewayType.Shared));
@@ -275,13 +275,13 @@ namespace LorbeRel.Teams.Main
             _dialogs.Show(new GeneralDialogViewModel(
                 () => Texts.ConfirmQuit,
                 description: () => Texts.ConfirmQuitDescription,
-                confirmText: () => Texts.ButtonQuitApp,
-                cancelText: () => Texts.ButtonCancel,
-                confirmCallback: () => SyncTask.Run(() =>
+                primaryButtonText: () => Texts.ButtonQuitApp,
+                secondaryButtonText: () => Texts.ButtonCancel,
+                primaryButtonAction: () => SyncTask.Run(() =>
                 {
                     _shutdown.Shutdown("Main window close");
                 }),
-                cancelCallback: () => Events.Publish(new ShowAppCmd())));
+                secondaryButtonAction: () => Events.Publish(new ShowAppCmd())));
             callback(false);
         }
 

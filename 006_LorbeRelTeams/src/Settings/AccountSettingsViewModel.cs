@@ -140,9 +140,9 @@ namespace LorbeRel.Teams.Settings
                 // Example order: enabled App, enabled Sms, disabled App, disabled Sms.
                 MfaConfigurationItems = e.MfaConfigurationItems
                     .Where(x => x.Method != MfaType.Unknown
-                                && x.Method != MfaType.RecoveryCodes) // recovery codes are not controlled here
+                                && x.Method != MfaType.Recovery) // recovery codes are not controlled here
                     .OrderBy(x => x.Enabled ? 1 : 2) // enabled are placed above disabled
-                    .ThenBy(x => x.Method == MfaType.App ? 1 : 2) // app is placed above sms
+                    .ThenBy(x => x.Method == MfaType.Totp ? 1 : 2) // app is placed above sms
                     .ToList();
             });
         }
@@ -170,18 +170,18 @@ namespace LorbeRel.Teams.Settings
             if (_isMfaForced && !MfaConfigurationItems.Any(x => x.Enabled && x.Method != mfaType))
             {
                 dialogs = new GeneralDialogViewModel(
-                    titleExpression: () => Texts.Disable2faLastForcedConfirmTitle,
-                    messageExpression: () => Texts.Disable2faLastForcedConfirmDescription,
-                    affirmationButtonTextExpression: () => Texts.ButtonIUnderstand,
-                    rejectButtonTextExpression: () => Texts.ButtonCancel,
-                    affirmationAction: disableAction);
+                    title: () => Texts.Disable2faLastForcedConfirmTitle,
+                    description: () => Texts.Disable2faLastForcedConfirmDescription,
+                    primaryButtonText: () => Texts.ButtonIUnderstand,
+                    secondaryButtonText: () => Texts.ButtonCancel,
+                    primaryButtonAction: disableAction);
             }
             else
             {
                 System.Linq.Expressions.Expression<Func<string>> messageExpression;
                 switch (mfaType)
                 {
-                    case MfaType.App:
+                    case MfaType.Totp:
                         messageExpression = () => Texts.Disable2faConfirmAppDescription;
                         break;
                     case MfaType.Sms:
@@ -193,11 +193,11 @@ namespace LorbeRel.Teams.Settings
                 }
 
                 dialogs = new GeneralDialogViewModel(
-                    titleExpression: () => Texts.DialogTitleAreYouSure,
-                    messageExpression: messageExpression,
-                    affirmationButtonTextExpression: () => Texts.ButtonYes,
-                    rejectButtonTextExpression: () => Texts.ButtonCancel,
-                    affirmationAction: disableAction);
+                    title: () => Texts.DialogTitleAreYouSure,
+                    description: messageExpression,
+                    primaryButtonText: () => Texts.ButtonYes,
+                    secondaryButtonText: () => Texts.ButtonCancel,
+                    primaryButtonAction: disableAction);
             }
 
             _dialogs.Show(dialogs);
@@ -246,8 +246,8 @@ namespace LorbeRel.Teams.Settings
                 // Remote errors show the server's translated message. Other domain errors get the
                 // default description.
                 _dialogs.ShowError(
-                    messageBoxTitleExpression: () => Texts.ErrorUnableToSetup2fa,
-                    textExpression: e.GetTranslatedMessageExpression());
+                    title: () => Texts.ErrorUnableToSetup2fa,
+                    description: e.GetTranslatedMessageExpression());
             }
             catch (DomainException ex)
             {
@@ -268,7 +268,7 @@ namespace LorbeRel.Teams.Settings
         {
             switch (mfaType)
             {
-                case MfaType.App:
+                case MfaType.Totp:
                     return MfaScreenType.SetupAppIntro;
                 case MfaType.Sms:
                     return MfaScreenType.SetupSmsPhoneNumber;
@@ -281,7 +281,7 @@ namespace LorbeRel.Teams.Settings
         {
             switch (mfaType)
             {
-                case MfaType.App:
+                case MfaType.Totp:
                     return () => Texts.Disable2faAlternativeDisabledAppTitle;
                 case MfaType.Sms:
                     return () => Texts.Disable2faAlternativeDisabledSmsTitle;

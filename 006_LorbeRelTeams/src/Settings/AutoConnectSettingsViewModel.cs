@@ -199,9 +199,9 @@ namespace LorbeRel.Teams.Settings
             // Locations first, then a null separator, then all other gateway types. Each group
             // keeps name order, e.g. [LocA, LocB, null, Gw1].
             return SyncTask.Run(() => 
-                Gateways = e.GatewaysOrderedByName.Where(g => g.Type == GatewayType.Location)
+                Gateways = e.GatewaysOrderedByName.Where(g => g.Type == GatewayType.Shared)
                             .Concat(new Gateway[] {null})
-                            .Concat(e.GatewaysOrderedByName.Where(g => g.Type != GatewayType.Location))
+                            .Concat(e.GatewaysOrderedByName.Where(g => g.Type != GatewayType.Shared))
                             .ToList());
         }
 

@@ -183,7 +183,7 @@ namespace LorbeRel.Teams.Settings
                                 primaryButtonAction: () => _culture.ApplyCulture(value),
                                 secondaryButtonAction: () => SyncTask.Run(
                                     () => Set(ref _selectedLanguage, oldValue)),
-                                showCancelButton: false));
+                                isCloseButtonHidden: true));
                     });
                 }
             }
@@ -296,7 +296,7 @@ namespace LorbeRel.Teams.Settings
                         secondaryButtonText: () => Texts.ButtonCancel,
                         primaryButtonAction: async () => await _generalSettings.SetIsThreatBlockEnabled(!IsThreatBlockEnabled),
                         secondaryButtonAction: () => SyncTask.Run(() => NotifyOfPropertyChange(() => IsThreatBlockEnabled)),
-                        showCancelButton: false));
+                        isCloseButtonHidden: true));
             }
             else
             {

@@ -80,19 +80,19 @@ namespace LorbeRel.Teams.Settings
 
                 switch (conflict)
                 {
-                    case ProtocolChangeConflict.NoConflict:
+                    case ProtocolChangeConflict.None:
                         await TrySetProtocol(protocol, conflict);
 
                         break;
 
-                    case ProtocolChangeConflict.ReconnectNeeded:
+                    case ProtocolChangeConflict.NeedReconnect:
                         // Only the dialog is shown here. The change runs later on confirm, so the
                         // finally below reverts the selection first.
                         ShowReconnectNeededDialog(async () => await TrySetProtocol(protocol, conflict));
 
                         break;
 
-                    case ProtocolChangeConflict.ReconnectNotPossible:
+                    case ProtocolChangeConflict.NoReconnectTarget:
                         // A local function, so the parent screen closes only when the change
                         // succeeds.
                         async Task OnConfirmed()
@@ -160,29 +160,29 @@ namespace LorbeRel.Teams.Settings
             _dialogs.Show(new GeneralDialogViewModel(
                 title: () => Texts.ErrorSelectingProtocolTitle,
                 description: () => Texts.ErrorSomethingWentWrongWhileSettingProtocolDescription,
-                confirmButtonText: () => Texts.ButtonTryAgain,
-                onConfirm: () => SelectProtocol(protocol)));
+                primaryButtonText: () => Texts.ButtonTryAgain,
+                primaryButtonAction: () => SelectProtocol(protocol)));
         }
 
         private void ShowUnsupportedConflictDialog(ProtocolChangeConflict conflict) => _dialogs
             .ShowErrorDefaultDescription(
                 () => Texts.ErrorSelectingProtocolTitle,
-                exception: new ArgumentException($"Unsupported ProtocolChangeVpnConnectionConflict {conflict}"));
+                ex: new ArgumentException($"Unsupported ProtocolChangeVpnConnectionConflict {conflict}"));
 
         private void ShowNoReconnectTargetDialog(Func<Task> chooseGatewayAction) => _dialogs.Show(
             new GeneralDialogViewModel(
                 title: () => Texts.NoServersWithThisProtocol,
                 description: () => Texts.ErrorNoServersInGatewayForNewProtocolDescription,
-                confirmButtonText: () => Texts.ButtonSelectNewGateway,
-                cancelButtonText: () => Texts.ButtonCancel,
-                onConfirm: chooseGatewayAction));
+                primaryButtonText: () => Texts.ButtonSelectNewGateway,
+                secondaryButtonText: () => Texts.ButtonCancel,
+                primaryButtonAction: chooseGatewayAction));
 
         private void ShowReconnectNeededDialog(Func<Task> reconnectAction) => _dialogs.Show(
             new GeneralDialogViewModel(
                 title: () => Texts.ReconnectNeededTitle,
                 description: () => Texts.ReconnectNeededVpnProtocolChangeDescription,
-                confirmButtonText: () => Texts.ButtonOk,
-                cancelButtonText: () => Texts.ButtonCancel,
-                onConfirm: reconnectAction));
+                primaryButtonText: () => Texts.ButtonOk,
+                secondaryButtonText: () => Texts.ButtonCancel,
+                primaryButtonAction: reconnectAction));
     }
 }

@@ -45,7 +45,7 @@ namespace LorbeRel.Teams.ShareData
         public static void SendUnhandled(Exception ex)
         {
             // Marked as unhandled, so the report counts as a crash, not a handled error.
-            BugSnagClient.Notify(ex, Payload.HandledState.ForUnhandledException());
+            BugSnagClient.Notify(ex, Bugsnag.Payload.HandledState.ForUnhandledException());
         }
         
         public class BugSnagIsShareDataEnabledChangedHandler :

@@ -68,20 +68,12 @@ namespace LorbeRel.Teams.TrayIcon
 
             // Closing the dialog publishes ShowAppCmd; only the OK button shuts down.
             _dialogs.Show(new GeneralDialogViewModel(
-                descriptionText: () => Texts.ConfirmQuitDescription,
-                descriptionTextHyperlink: null,
-                headerText: () => Texts.ConfirmQuit,
-                headerIcon: null,
-                okButtonText: () => Texts.ButtonQuitApp,
-                cancelButtonText: () => Texts.ButtonCancel,
-                okAction: () => SyncTask.Run(() => _shutdown.Shutdown("Tray popup")),
-                cancelAction: null,
-                closeDialogAction: () => Events.Publish(new ShowAppCmd()),
-                urlAction: null,
-                okButtonFocusedByDefault: false,
-                isErrorDialog: false,
-                hideOnSessionLock: false,
-                showHighlighted: false));
+                description: () => Texts.ConfirmQuitDescription,
+                title: () => Texts.ConfirmQuit,
+                primaryButtonText: () => Texts.ButtonQuitApp,
+                secondaryButtonText: () => Texts.ButtonCancel,
+                primaryButtonAction: () => SyncTask.Run(() => _shutdown.Shutdown("Tray popup")),
+                closeAction: () => Events.Publish(new ShowAppCmd())));
         }
 
         /// <summary>

@@ -14,6 +14,20 @@ namespace LorbeRel.Teams.Domain.Log
         LoginAttempt,
         OrganizationEntered,
         OtherButton,
-        Window
+        Window,
+        Button,
+        Click,
+        Close,
+        CloseDialog,
+        ContextMenu,
+        LoginType,
+        Menu,
+        MenuUpdateCheck,
+        Other,
+        Reconnect,
+        SendFeedback,
+        Setting,
+        Submit,
+        Unspecified
     }
 }

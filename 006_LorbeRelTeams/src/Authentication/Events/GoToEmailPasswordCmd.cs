@@ -3,11 +3,11 @@ using LorbeRel.Teams.Domain.Api.Models;
 namespace LorbeRel.Teams.Authentication.Events
 {
     /// <summary>
-    /// Command message that selects AuthenticationMethodType.Email as the sign-in method.
+    /// Command message that selects AuthenticationMethodType.EmailPassword as the sign-in method.
     /// </summary>
     public class GoToEmailPasswordCmd : GoToSingleAuthMethodAndStartCmd
     {
-        public GoToEmailPasswordCmd() : base(AuthenticationMethodType.Email)
+        public GoToEmailPasswordCmd() : base(AuthenticationMethodType.EmailPassword)
         {
         }
     }

@@ -96,7 +96,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods
                 await GoToInitialLoginWindow();
                 _dialogs.ShowError(
                     () => Texts.ErrorUnableToLogin,
-                    expressionMessageBody: rex.GetTranslatedMessageExpression());
+                    description: rex.GetTranslatedMessageExpression());
             }
             catch (DomainException ex)
             {

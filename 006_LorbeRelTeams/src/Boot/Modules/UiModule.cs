@@ -21,7 +21,7 @@ using LorbeRel.Teams.Mfa.Enable;
 using LorbeRel.Teams.Mfa.Login;
 using LorbeRel.Teams.Settings;
 using LorbeRel.Teams.Shell;
-using LorbeRel.Teams.ShareData;
+using static LorbeRel.Teams.ShareData.ShareData;
 using LorbeRel.Teams.Shutdown;
 using LorbeRel.Teams.Timer;
 using LorbeRel.Teams.TrayIcon;

@@ -11,6 +11,13 @@ namespace LorbeRel.Teams.Main.VpnStates
         private readonly ILog _log;
         private readonly Option<Gateway> _gateway;
 
+        public ErrorVpnState(IVpn vpn, ILog log, Option<Gateway> gateway) : base(gateway.HasValue ? gateway.Value.Id : (int?)null)
+        {
+            _vpn = vpn;
+            _log = log;
+            _gateway = gateway;
+        }
+
         /// <summary>
         /// Under the Caliburn.Micro Can-prefix convention this guards the Reconnect action; it is
         /// false when no gateway is known.

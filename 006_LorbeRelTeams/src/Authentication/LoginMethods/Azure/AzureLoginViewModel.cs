@@ -18,7 +18,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods.Azure
         /// <summary>
         /// Tells the shared base which sign-in method this screen handles.
         /// </summary>
-        public override AuthenticationMethodType AuthenticationType => AuthenticationMethodType.Azure;
+        public override AuthenticationMethodType AuthenticationType => AuthenticationMethodType.AzureAd;
 
         /// <summary>
         /// Each attempt is reported to analytics as an Azure attempt, flagged as successful or not.

@@ -54,7 +54,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods.Password
             };
         }
 
-        public override AuthenticationMethodType AuthenticationType { get; } = AuthenticationMethodType.Email;
+        public override AuthenticationMethodType AuthenticationType { get; } = AuthenticationMethodType.EmailPassword;
 
         public string Organization
         {
