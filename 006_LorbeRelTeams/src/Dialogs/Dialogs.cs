@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using Caliburn.Micro;
 using LorbeRel.Teams.Domain.Log;
+using ILog = LorbeRel.Teams.Domain.Log.ILog;
 using ViewAttachedEventArgs = Caliburn.Micro.ViewAttachedEventArgs;
 
 namespace LorbeRel.Teams.Dialogs

@@ -12,6 +12,7 @@ using LorbeRel.Teams.Domain.Events;
 using LorbeRel.Teams.Domain.Exceptions;
 using LorbeRel.Teams.Domain.Gateways;
 using LorbeRel.Teams.Domain.Log;
+using ILog = LorbeRel.Teams.Domain.Log.ILog;
 using LorbeRel.Teams.Domain.Shutdown;
 using LorbeRel.Teams.Domain.User.Events;
 using LorbeRel.Teams.Domain.Vpn;

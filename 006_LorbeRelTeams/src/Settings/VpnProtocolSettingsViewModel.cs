@@ -9,6 +9,7 @@ using LorbeRel.Teams.Dialogs;
 using LorbeRel.Teams.Domain.Events;
 using LorbeRel.Teams.Domain.Exceptions;
 using LorbeRel.Teams.Domain.Log;
+using ILog = LorbeRel.Teams.Domain.Log.ILog;
 using LorbeRel.Teams.Domain.Settings.Protocol;
 using LorbeRel.Teams.Resources;
 using DalnoTro.Utils;

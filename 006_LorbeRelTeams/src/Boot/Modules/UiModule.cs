@@ -12,6 +12,7 @@ using LorbeRel.Teams.Browser;
 using LorbeRel.Teams.Dialogs;
 using LorbeRel.Teams.Dialogs.EventsHandlers;
 using LorbeRel.Teams.Domain.Log;
+using ILog = LorbeRel.Teams.Domain.Log.ILog;
 using LorbeRel.Teams.Domain.Shutdown;
 using LorbeRel.Teams.General;
 using LorbeRel.Teams.Localization;
