@@ -1,7 +1,8 @@
 // Stand-in for Hardcodet.NotifyIcon.Wpf 1.0.8 (assembly Hardcodet.Wpf.TaskbarNotification), written
 // from LorbeRel Teams' TrayIconView: the tray icon element that the view derives from in XAML. There is
-// no notification area here, so a balloon tip shows as a plain popup with its title and message. The
-// icon set from XAML (IconSource) is read from the application resource its image came from.
+// no notification area here, so a balloon tip shows as a plain popup with its title and message, and
+// a left click on the element itself stands for a left click on the icon (TrayLeftMouseUp). The icon
+// set from XAML (IconSource) is read from the application resource its image came from.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -21,6 +22,20 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         public static readonly DependencyProperty IconSourceProperty = DependencyProperty.Register(
             nameof(IconSource), typeof(ImageSource), typeof(TaskbarIcon), new FrameworkPropertyMetadata(null, OnIconSourceChanged));
+
+        public static readonly RoutedEvent TrayLeftMouseUpEvent = EventManager.RegisterRoutedEvent(
+            nameof(TrayLeftMouseUp), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(TaskbarIcon));
+
+        public TaskbarIcon()
+        {
+            MouseLeftButtonUp += (sender, args) => RaiseEvent(new RoutedEventArgs(TrayLeftMouseUpEvent));
+        }
+
+        public event RoutedEventHandler TrayLeftMouseUp
+        {
+            add => AddHandler(TrayLeftMouseUpEvent, value);
+            remove => RemoveHandler(TrayLeftMouseUpEvent, value);
+        }
 
         public Icon Icon { get; set; }
 

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
 using DalnoTro.Utils;
+using LorbeRel.Teams.Browser;
 using LorbeRel.Teams.Dialogs;
 using LorbeRel.Teams.Domain;
 using LorbeRel.Teams.Domain.Api.Models;
@@ -34,12 +35,14 @@ namespace LorbeRel.Teams.Main
         IListen<InitialGatewaysLoadFailedEvent>,
         IListen<UserLoggedOutEvent>,
         IListen<VpnStateChangedEvent>,
+        IListen<VpnConnectExceptionEvent>,
         IListen<UserServicesChangedEvent>
     {
         private readonly IVpn _vpn;
         private readonly IGateways _gateways;
         private readonly IDialogs _dialogs;
         private readonly IShutdown _shutdown;
+        private readonly IBrowser _browser;
 
         /// <summary>
         /// Set only while ForceClose runs, so that CanClose then skips the quit dialog.
@@ -70,13 +73,15 @@ namespace LorbeRel.Teams.Main
             IGateways gateways,
             IDialogs dialogs,
             ILog log,
-            IShutdown shutdown) : base(events, log)
+            IShutdown shutdown,
+            IBrowser browser) : base(events, log)
         {
             TrayIcon = trayIconViewModel;
             _vpn = vpn;
             _gateways = gateways;
             _dialogs = dialogs;
             _shutdown = shutdown;
+            _browser = browser;
         }
 
         public OnlyOneActiveWindowType Type => OnlyOneActiveWindowType.Main;
@@ -198,6 +203,23 @@ namespace LorbeRel.Teams.Main
             await ToggleGatewayAsync(gateway);
         }
 
+        /// <summary>
+        /// The window hides instead of closing when it loses focus; ShowAppCmd shows it again.
+        /// </summary>
+        public void Hide()
+        {
+            (GetView() as System.Windows.Window)?.Hide();
+        }
+
+        /// <summary>
+        /// Opens the support request page in the browser.
+        /// </summary>
+        public void GetHelpButton()
+        {
+            Log.UiAction(UiIntent.OtherButton, nameof(GetHelpButton));
+            _browser.OpenHelp();
+        }
+
         #region EventHandling
 
         public Task Handle(GatewaysChangedEvent e)
@@ -246,6 +268,18 @@ namespace LorbeRel.Teams.Main
                 // A Disconnected event does not clear an error state. Only Connecting, Connected
                 // or another error replaces it.
                 CurrentVpnConnectionState = Map(e);
+            });
+        }
+
+        /// <summary>
+        /// A failed connect shows the error state with the gateway, so Reconnect can retry it. The
+        /// Disconnected state that follows does not replace it.
+        /// </summary>
+        public Task Handle(VpnConnectExceptionEvent e)
+        {
+            return SyncTask.Run(() =>
+            {
+                CurrentVpnConnectionState = new ErrorVpnState(_vpn, Log, e.Gateway);
             });
         }
 

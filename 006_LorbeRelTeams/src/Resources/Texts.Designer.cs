@@ -571,6 +571,15 @@ namespace LorbeRel.Teams.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Update.
+        /// </summary>
+        public static string ButtonUpdate {
+            get {
+                return ResourceManager.GetString("ButtonUpdate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Yes.
         /// </summary>
         public static string ButtonYes {
@@ -814,6 +823,15 @@ namespace LorbeRel.Teams.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Unable to install the update.
+        /// </summary>
+        public static string ErrorUpdateFailedTitle {
+            get {
+                return ResourceManager.GetString("ErrorUpdateFailedTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Unable to get the sign-in methods. Please try again..
         /// </summary>
         public static string FailedRetrieveAuthenticationMethods {
@@ -976,11 +994,47 @@ namespace LorbeRel.Teams.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to LorbeRel Teams cannot read or write its settings files. Close any program that uses them or check their permissions, then start the app again. Files: {0}.
+        /// </summary>
+        public static string RepositoryInaccessibleDescription {
+            get {
+                return ResourceManager.GetString("RepositoryInaccessibleDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to access the settings file.
+        /// </summary>
+        public static string RepositoryInaccessibleTitle {
+            get {
+                return ResourceManager.GetString("RepositoryInaccessibleTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Your organization has no sign-in methods enabled..
         /// </summary>
         public static string RetrievedZeroAuthenticationMethods {
             get {
                 return ResourceManager.GetString("RetrievedZeroAuthenticationMethods", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to LorbeRel Teams needs its VPN service to connect. Restart the service?.
+        /// </summary>
+        public static string ServiceNotRunningDescription {
+            get {
+                return ResourceManager.GetString("ServiceNotRunningDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The VPN service is not running.
+        /// </summary>
+        public static string ServiceNotRunningTitle {
+            get {
+                return ResourceManager.GetString("ServiceNotRunningTitle", resourceCulture);
             }
         }
         

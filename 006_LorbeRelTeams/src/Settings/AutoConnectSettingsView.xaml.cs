@@ -12,6 +12,7 @@ namespace LorbeRel.Teams.Settings
         /// </summary>
         public AutoConnectSettingsView()
         {
+            InitializeComponent();
         }
     }
 }

@@ -1,10 +1,13 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 using DalnoTro.Utils;
 using LorbeRel.Teams.Dialogs;
 using LorbeRel.Teams.Domain.Events;
 using LorbeRel.Teams.Domain.Log;
 using LorbeRel.Teams.Domain.Shutdown;
+using LorbeRel.Teams.Domain.Updates;
+using LorbeRel.Teams.Domain.User.Events;
 using LorbeRel.Teams.Domain.VpnStatus;
 using LorbeRel.Teams.General.Screens;
 using LorbeRel.Teams.Resources;
@@ -16,7 +19,10 @@ namespace LorbeRel.Teams.TrayIcon
     /// Backs the tray icon. It keeps a single view and asks for confirmation before quitting while
     /// a connection is active.
     /// </summary>
-    public class TrayIconViewModel : B2BScreen
+    public class TrayIconViewModel : B2BScreen,
+        IListen<NewUpdateAvailableEvent>,
+        IListen<UserLoggedInEvent>,
+        IListen<UserLoggedOutEvent>
     {
         private readonly IDialogs _dialogs;
         private readonly IShutdown _shutdown;
@@ -33,8 +39,24 @@ namespace LorbeRel.Teams.TrayIcon
         }
 
         private object _cachedView;
+        private bool _newReleaseAvailable;
+        private bool _isUserLoggedIn;
 
         public bool IsMainWindowActive { get; internal set; }
+
+        /// <summary>
+        /// Stays true once a new version is announced; installing it restarts the app.
+        /// </summary>
+        public bool NewReleaseAvailable
+        {
+            get => _newReleaseAvailable;
+            private set => Set(ref _newReleaseAvailable, value);
+        }
+
+        /// <summary>
+        /// The settings window belongs to a signed-in user: closing it brings the main window back.
+        /// </summary>
+        public bool CanShowSettings => _isUserLoggedIn;
 
         public TrayIconViewModel(IEvents events,
             ILog log,
@@ -50,6 +72,11 @@ namespace LorbeRel.Teams.TrayIcon
         public void ShowApp(RoutedEventArgs e)
         {
             PublishMessage(new ShowAppCmd(), e);
+        }
+
+        public void ShowSettings(RoutedEventArgs e)
+        {
+            PublishMessage(new GoToSettingsCmd(), e);
         }
 
         /// <summary>
@@ -83,6 +110,20 @@ namespace LorbeRel.Teams.TrayIcon
                 hideOnSessionLock: false,
                 showHighlighted: false));
         }
+
+        public Task Handle(NewUpdateAvailableEvent e) => SyncTask.Run(() => NewReleaseAvailable = true);
+
+        public Task Handle(UserLoggedInEvent e) => SyncTask.Run(() =>
+        {
+            _isUserLoggedIn = true;
+            NotifyOfPropertyChange(() => CanShowSettings);
+        });
+
+        public Task Handle(UserLoggedOutEvent e) => SyncTask.Run(() =>
+        {
+            _isUserLoggedIn = false;
+            NotifyOfPropertyChange(() => CanShowSettings);
+        });
 
         /// <summary>
         /// Once a view is cached, it is returned whatever the context, so a second tray icon view
