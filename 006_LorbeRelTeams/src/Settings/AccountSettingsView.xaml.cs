@@ -10,6 +10,9 @@ namespace LorbeRel.Teams.Settings
         /// <summary>
         /// Caliburn.Micro convention wires the Logout button to a same-named view-model method.
         /// </summary>
-        public AccountSettingsView() { }
+        public AccountSettingsView()
+        {
+            InitializeComponent();
+        }
     }
 }

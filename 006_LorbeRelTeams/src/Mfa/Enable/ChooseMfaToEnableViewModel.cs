@@ -25,6 +25,16 @@ namespace LorbeRel.Teams.Mfa.Enable
         /// </summary>
         public             bool              IsFromLogin { get; private set; }
 
+        public Task ChooseApp()
+        {
+            return Events.Publish(new GoToMfaScreenCmd(MfaScreenType.SetupAppIntro));
+        }
+
+        public Task ChooseSms()
+        {
+            return Events.Publish(new GoToMfaScreenCmd(MfaScreenType.SetupSmsPhoneNumber));
+        }
+
         public Task Handle(UserLoggedInEvent e)
         {
             return SyncTask.Run(() =>

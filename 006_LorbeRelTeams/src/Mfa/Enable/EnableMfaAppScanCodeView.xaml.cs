@@ -6,6 +6,7 @@ namespace LorbeRel.Teams.Mfa.Enable
     {
         public EnableMfaAppScanCodeView()
         {
+            InitializeComponent();
         }
 
     }

@@ -9,6 +9,7 @@ namespace LorbeRel.Teams.Mfa.Enable
     {
         public EnableMfaAppVerifyView()
         {
+            InitializeComponent();
         }
     }
 }

@@ -7,6 +7,7 @@ namespace LorbeRel.Teams.Mfa.Enable
     {
         public EnableMfaSmsPhoneNumberView()
         {
+            InitializeComponent();
         }
     }
 }
