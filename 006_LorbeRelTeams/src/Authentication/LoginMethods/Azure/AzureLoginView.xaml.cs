@@ -4,6 +4,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods.Azure
     {
         public AzureLoginView()
         {
+            InitializeComponent();
         }
     }
 }

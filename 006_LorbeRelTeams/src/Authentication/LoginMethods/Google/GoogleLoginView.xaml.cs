@@ -7,6 +7,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods.Google
     {
         public GoogleLoginView()
         {
+            InitializeComponent();
         }
     }
 }

@@ -10,6 +10,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods.Multiple
         /// </summary>
         public MultipleLoginView()
         {
+            InitializeComponent();
         }
   }
 }

@@ -4,6 +4,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods.Okta
     {
         public OktaLoginView()
         {
+            InitializeComponent();
         }
     }
 }
