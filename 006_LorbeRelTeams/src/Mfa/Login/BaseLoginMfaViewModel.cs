@@ -39,7 +39,7 @@ namespace LorbeRel.Teams.Mfa.Login
         private bool _isBusy;
 
         /// <summary>
-        /// Without a code validation, any code that is not blank is sent.
+        /// Without a code validation, any code that is not blank is sent, without its outer spaces.
         /// </summary>
         protected BaseLoginMfaViewModel(IEvents events, IUser user, ILog log, B2BValidationHelper codeValidation = null)
             : base(events, log)
@@ -80,7 +80,7 @@ namespace LorbeRel.Teams.Mfa.Login
                 // A new code drops the previous attempt's error; a rejected character then sets
                 // its own.
                 ClearAllErrors();
-                Set(ref _code, _codeValidation != null ? _codeValidation.FixValue(value) : value?.Trim());
+                Set(ref _code, _codeValidation != null ? _codeValidation.FixValue(value) : value);
             }
         }
 
@@ -92,7 +92,7 @@ namespace LorbeRel.Teams.Mfa.Login
 
         public bool CanVerify => !IsBusy && (_codeValidation != null
                                      ? _codeValidation.IsRequiredLength(Code ?? string.Empty)
-                                     : !string.IsNullOrEmpty(Code));
+                                     : !string.IsNullOrWhiteSpace(Code));
 
         public bool CanUseApp => IsEnabled(MfaType.Totp);
 
@@ -111,7 +111,7 @@ namespace LorbeRel.Teams.Mfa.Login
             var cancellationTokenSource = _cancellationTokenSource = new CancellationTokenSource();
             try
             {
-                await _user.LoginMfa(_organization, Code, MfaType, cancellationTokenSource.Token);
+                await _user.LoginMfa(_organization, Code.Trim(), MfaType, cancellationTokenSource.Token);
                 Log.UiAction(new LoginMfaVerify(MfaType, true));
                 Code = string.Empty;
             }
