@@ -217,7 +217,14 @@ namespace LorbeRel.Teams.Main
         public void GetHelpButton()
         {
             Log.UiAction(UiIntent.OtherButton, nameof(GetHelpButton));
-            _browser.OpenHelp();
+            try
+            {
+                _browser.OpenHelp();
+            }
+            catch (DomainException ex)
+            {
+                _dialogs.ShowErrorDefaultDescription(() => Texts.ErrorOpeningBrowserTitle, ex: ex);
+            }
         }
 
         #region EventHandling

@@ -769,6 +769,15 @@ namespace LorbeRel.Teams.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Unable to open the browser.
+        /// </summary>
+        public static string ErrorOpeningBrowserTitle {
+            get {
+                return ResourceManager.GetString("ErrorOpeningBrowserTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Use up to 40 letters, digits, dots, underscores or hyphens..
         /// </summary>
         public static string ErrorOrganizationFormat {
