@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Caliburn.Micro;
 using LorbeRel.Teams.Domain.Events;
-using LorbeRel.Teams.Domain.Log;
 using ILog = LorbeRel.Teams.Domain.Log.ILog;
 using LorbeRel.Teams.General.Helpers;
 using LorbeRel.Teams.General.Screens;
