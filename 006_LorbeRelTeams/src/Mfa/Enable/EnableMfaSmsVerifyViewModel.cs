@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using DalnoTro.Utils;
 using LorbeRel.Teams.Authentication.Events;
@@ -18,22 +17,29 @@ namespace LorbeRel.Teams.Mfa.Enable
 {
     /// <summary>
     /// Checks the code sent by SMS to the number entered on the previous step, and sends it again
-    /// on request. A verified code enables the method and hands its recovery codes on.
+    /// on request.
     /// </summary>
-    public class EnableMfaSmsVerifyViewModel : B2BMfaScreen, IListen<PhoneNumberEnteredEvent>
+    public class EnableMfaSmsVerifyViewModel : BaseEnableMfaVerifyViewModel, IListen<PhoneNumberEnteredEvent>
     {
-        private const int CodeLength = 6;
         private readonly IB2BUserApi _userApi;
         private string _phoneNumber;
-        private string _verificationCode;
-        private bool _isBusy;
 
         public EnableMfaSmsVerifyViewModel(IEvents events, IB2BUserApi userApi, ILog log) : base(events, log)
         {
             _userApi = userApi;
+
+            PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == nameof(IsBusy))
+                {
+                    NotifyOfPropertyChange(nameof(CanSendSms));
+                }
+            };
         }
 
         public override MfaScreenType MfaScreenType => MfaScreenType.SetupSmsVerify;
+
+        protected override MfaType MfaType => MfaType.Sms;
 
         protected override AnalyticEventBase ShowWindowAnalyticsEvent => new ShowMfaSmsVerifyScreen();
 
@@ -42,34 +48,6 @@ namespace LorbeRel.Teams.Mfa.Enable
             get => _phoneNumber;
             private set => Set(ref _phoneNumber, value);
         }
-
-        public string VerificationCode
-        {
-            get => _verificationCode;
-            set
-            {
-                if (Set(ref _verificationCode, value))
-                {
-                    ClearMainError();
-                    NotifyOfPropertyChange(nameof(CanVerify));
-                }
-            }
-        }
-
-        public bool IsBusy
-        {
-            get => _isBusy;
-            private set
-            {
-                if (Set(ref _isBusy, value))
-                {
-                    NotifyOfPropertyChange(nameof(CanVerify));
-                    NotifyOfPropertyChange(nameof(CanSendSms));
-                }
-            }
-        }
-
-        public bool CanVerify => !IsBusy && VerificationCode?.Count(char.IsDigit) == CodeLength;
 
         public bool CanSendSms => !IsBusy;
 
@@ -113,45 +91,6 @@ namespace LorbeRel.Teams.Mfa.Enable
             }
         }
 
-        public async void Verify()
-        {
-            if (!CanVerify)
-            {
-                return;
-            }
-
-            IsBusy = true;
-            try
-            {
-                var recoveryCodes = await _userApi.VerifySms(VerificationCode);
-                Log.UiAction(new EnableMfaVerification(MfaType.Sms, true));
-                await Events.Publish(new ExpireDataCmd<List<MfaConfigurationItem>>());
-                await Events.Publish(new GotMfaRecoveryCodesEvent(MfaType.Sms, recoveryCodes));
-                await Events.Publish(new GoToMfaScreenCmd(MfaScreenType.SetupRecoveryCodes));
-            }
-            catch (RemoteErrorException e)
-            {
-                Log.UiAction(new EnableMfaVerification(MfaType.Sms, false));
-                SetMainErrorWithoutProperties(e.GetTranslatedMessage());
-            }
-            catch (DomainException)
-            {
-                Log.UiAction(new EnableMfaVerification(MfaType.Sms, false));
-                SetMainErrorWithoutProperties(Texts.ErrorUnableToSetup2fa);
-            }
-            finally
-            {
-                IsBusy = false;
-            }
-        }
-
-        /// <summary>
-        /// A code sent to one number is of no use for the next.
-        /// </summary>
-        protected override void OnDeactivate(bool close)
-        {
-            VerificationCode = string.Empty;
-            base.OnDeactivate(close);
-        }
+        protected override Task<List<string>> VerifyCode(string verificationCode) => _userApi.VerifySms(verificationCode);
     }
 }
