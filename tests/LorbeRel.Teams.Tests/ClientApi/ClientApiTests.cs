@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,11 +36,11 @@ namespace LorbeRel.Teams.Tests.ClientApi
 
                 var bundle = await api.ServerBundlesManager.GetRecommendedBundle(new[] { VpnProtocol.OpenvpnTcp, VpnProtocol.Ikev2Ipsec });
 
-                var request = server.Requests.Single();
+                var request = server.Requests().Single();
                 Assert.Equal("GET /v1/users/current/servers/bundles/recommendations", request.Line);
                 Assert.Equal(new[] { "openvpn_tcp", "ikev2_ipsec" }, request.Query.GetValues("filters[technology.identifier][]"));
-                Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("token:token-1")), request.Authorization);
-                Assert.Equal("app-identity", request.Identity);
+                Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("token:token-1")), request.Headers["Authorization"]);
+                Assert.Equal("app-identity", request.Headers["X-Identity"]);
 
                 Assert.Equal(4, bundle.Id);
                 Assert.Equal(2, bundle.ParentId);
@@ -64,7 +63,7 @@ namespace LorbeRel.Teams.Tests.ClientApi
             {
                 using (var server = new ApiServer(r =>
                            r.Line == "POST /v1/tokens/renew" ? (200, @"{""token"": ""token-2"", ""renew_token"": ""renew-2""}")
-                           : r.Authorization.EndsWith(Convert.ToBase64String(Encoding.UTF8.GetBytes("token:token-2")))
+                           : (r.Headers["Authorization"] ?? "").EndsWith(Convert.ToBase64String(Encoding.UTF8.GetBytes("token:token-2")))
                                ? (200, @"{""username"": ""vpn-user"", ""password"": ""secret""}")
                                : (401, @"{""errors"": {""code"": 1001, ""message"": ""Token expired""}}")))
                 {
@@ -75,8 +74,8 @@ namespace LorbeRel.Teams.Tests.ClientApi
 
                     Assert.Equal(("vpn-user", "secret"), (credentials.Username, credentials.Password));
                     Assert.Equal(new[] { "GET /v1/users/current/services/credentials", "POST /v1/tokens/renew", "GET /v1/users/current/services/credentials" },
-                        server.Requests.Select(r => r.Line));
-                    var renew = server.Requests[1].Form;
+                        server.Requests().Select(r => r.Line));
+                    var renew = server.Requests()[1].Form;
                     Assert.Equal("renew-1", renew["renew_token"]);
                     var expiresAt = DateTime.ParseExact(renew["renew_expires_at"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     Assert.InRange(expiresAt, DateTime.UtcNow.AddHours(23), DateTime.UtcNow.AddHours(25));
@@ -104,7 +103,7 @@ namespace LorbeRel.Teams.Tests.ClientApi
                 Assert.IsType(expected, thrown);
                 Assert.Equal((HttpStatusCode)status, thrown.HttpStatusCode);
                 Assert.Equal(body, thrown.HttpResponseBody);
-                Assert.Equal("10.0.0.1", server.Requests.Single().Query["ip"]);
+                Assert.Equal("10.0.0.1", server.Requests().Single().Query["ip"]);
             }
         }
 
@@ -114,80 +113,6 @@ namespace LorbeRel.Teams.Tests.ClientApi
             var storage = new DefaultTokensStorageExtension<Tokens>(new FileInfo(_tokensFile));
             var configuration = new Configuration("app-identity", server.Url, server.Url, refreshTokenDuration, 10);
             return (new ClientApiSdk(configuration, storage), storage);
-        }
-
-        private class ApiRequest
-        {
-            public string Line;
-            public System.Collections.Specialized.NameValueCollection Query;
-            public Dictionary<string, string> Form;
-            public string Authorization;
-            public string Identity;
-        }
-
-        /// <summary>
-        /// Serves the API on 127.0.0.1, answering each request with the status and body the test gives.
-        /// </summary>
-        private class ApiServer : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            private readonly Func<ApiRequest, (int, string)> _respond;
-
-            public ApiServer(Func<ApiRequest, (int, string)> respond)
-            {
-                _respond = respond;
-                var port = FreePort();
-                Url = $"http://127.0.0.1:{port}";
-                _listener.Prefixes.Add(Url + "/");
-                _listener.Start();
-                Task.Run(Serve);
-            }
-
-            public string Url { get; }
-
-            public List<ApiRequest> Requests { get; } = new List<ApiRequest>();
-
-            public void Dispose() => _listener.Close();
-
-            private async Task Serve()
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = await _listener.GetContextAsync(); }
-                    catch (Exception) { return; }
-
-                    string body;
-                    using (var reader = new StreamReader(context.Request.InputStream))
-                        body = reader.ReadToEnd();
-                    var request = new ApiRequest
-                    {
-                        Line = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath,
-                        Query = context.Request.QueryString,
-                        Form = body.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('='))
-                            .ToDictionary(p => WebUtility.UrlDecode(p[0]), p => WebUtility.UrlDecode(p[1])),
-                        Authorization = context.Request.Headers["Authorization"] ?? "",
-                        Identity = context.Request.Headers["X-Identity"]
-                    };
-                    lock (Requests) Requests.Add(request);
-
-                    var (status, responseBody) = _respond(request);
-                    var bytes = Encoding.UTF8.GetBytes(responseBody);
-                    context.Response.StatusCode = status;
-                    context.Response.ContentType = "application/json";
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            }
-
-            private static int FreePort()
-            {
-                var tcp = new TcpListener(IPAddress.Loopback, 0);
-                tcp.Start();
-                var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-                tcp.Stop();
-                return port;
-            }
         }
     }
 }
