@@ -35,15 +35,8 @@ namespace LorbeRel.Teams.Tests.IkeV2
         [Fact]
         public async Task AServerWhoseCertificateIsNotFromTheBundledRootIsRefused_AfterTheRootIsInstalled()
         {
-            X509Certificate2 bundledRoot;
-            using (var stream = typeof(IkeV2VpnManager<>).Assembly.GetManifestResourceStream("DalnoTro.IkeV2NetworkSdk.DalnoTroCA.der"))
-            using (var bytes = new MemoryStream())
-            {
-                stream.CopyTo(bytes);
-                bundledRoot = new X509Certificate2(bytes.ToArray());
-            }
-
-            var wasInstalled = IsInLocalMachineRoot(bundledRoot);
+            var bundledRoot = MachineRoots.BundledRoot();
+            var wasInstalled = MachineRoots.Contains(bundledRoot);
             var listener = new TcpListener(IPAddress.Loopback, 4443);
             listener.Start();
             try
@@ -57,14 +50,14 @@ namespace LorbeRel.Teams.Tests.IkeV2
                 Assert.Equal(IkeV2ErrorType.Other, error);
                 Assert.Null(rasErrorCode);
                 Assert.DoesNotContain(IkeV2State.State.Connected, run.States);
-                Assert.True(IsInLocalMachineRoot(bundledRoot));
+                Assert.True(MachineRoots.Contains(bundledRoot));
             }
             finally
             {
                 listener.Stop();
                 if (!wasInstalled)
                 {
-                    WithLocalMachineRoot(store => store.Remove(bundledRoot));
+                    MachineRoots.With(store => store.Remove(bundledRoot));
                 }
             }
         }
@@ -95,27 +88,6 @@ namespace LorbeRel.Teams.Tests.IkeV2
                 {
                     return true;
                 }
-            }
-        }
-
-        private static bool IsInLocalMachineRoot(X509Certificate2 certificate)
-        {
-            var found = false;
-            WithLocalMachineRoot(store => found = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count > 0);
-            return found;
-        }
-
-        private static void WithLocalMachineRoot(Action<X509Store> action)
-        {
-            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadWrite);
-            try
-            {
-                action(store);
-            }
-            finally
-            {
-                store.Close();
             }
         }
 

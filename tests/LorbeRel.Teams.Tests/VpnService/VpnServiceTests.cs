@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
@@ -118,42 +117,17 @@ namespace LorbeRel.Teams.Tests.VpnService
         [Fact]
         public void CertificateStorePutsTheBundledRootIntoTheMachineRoots()
         {
-            X509Certificate2 root;
-            using (var stream = typeof(IkeV2VpnManager<>).Assembly.GetManifestResourceStream("DalnoTro.IkeV2NetworkSdk.DalnoTroCA.der"))
-            using (var bytes = new MemoryStream())
-            {
-                stream.CopyTo(bytes);
-                root = new X509Certificate2(bytes.ToArray());
-            }
-
-            var wasTrusted = false;
-            WithMachineRoots(store => wasTrusted = store.Certificates.Contains(root));
-            WithMachineRoots(store => store.Remove(root));
+            var root = MachineRoots.BundledRoot();
+            var wasTrusted = MachineRoots.Contains(root);
+            MachineRoots.With(store => store.Remove(root));
             try
             {
                 _container.Resolve<ICertificateStore>().EnsureCyberHopsRootCertificate();
-                var trusted = false;
-                WithMachineRoots(store => trusted = store.Certificates.Contains(root));
-                Assert.True(trusted);
+                Assert.True(MachineRoots.Contains(root));
             }
             finally
             {
-                WithMachineRoots(store => (wasTrusted ? (Action<X509Certificate2>)store.Add : store.Remove)(root));
-            }
-        }
-
-
-        private static void WithMachineRoots(Action<X509Store> action)
-        {
-            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadWrite);
-            try
-            {
-                action(store);
-            }
-            finally
-            {
-                store.Close();
+                MachineRoots.With(store => (wasTrusted ? (Action<X509Certificate2>)store.Add : store.Remove)(root));
             }
         }
 
