@@ -1,10 +1,13 @@
 using LorbeRel.Teams.ServiceContracts.KillSwitch;
 using LorbeRel.Teams.ServiceContracts.Vpn.IkeV2;
+using LorbeRel.Teams.ServiceContracts.Vpn.Models;
 using LorbeRel.Teams.ServiceContracts.Vpn.OpenVpn;
 using LorbeRel.Teams.VpnService.ServiceHosting;
 using LorbeRel.Teams.VpnService.Vpn.Certificates;
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using DalnoTro.Utils;
 
 namespace LorbeRel.Teams.VpnService
@@ -61,8 +64,15 @@ namespace LorbeRel.Teams.VpnService
             }
         }
 
+        /// <summary>
+        /// Ends the OpenVPN engine that the service started: the disconnect tells it to stop, and
+        /// the SDK kills what is left as the connection goes to Disconnected.
+        /// </summary>
         private void KillRelatedProcesses()
         {
+            _openVpnService.Disconnect(null).Wait();
+            SpinWait.SpinUntil(() => _openVpnService.GetCurrentConnection().Result.connection.ConnectionState == VpnConnection.State.Disconnected,
+                TimeSpan.FromSeconds(10));
         }
     }
 }

@@ -10,8 +10,10 @@ namespace LorbeRel.Teams.Tests.OpenVpn
 {
     /// <summary>
     /// Runs OpenVpnManager against the engine found in Resources beside the assembly, as the
-    /// service does (off Windows, the stubs/OpenVpn stand-in).
+    /// service does (off Windows, the stubs/OpenVpn stand-in). Engines are machine state: the SDK
+    /// kills every engine process at each connect, and the service tests count them.
     /// </summary>
+    [Collection("Machine state")]
     public class OpenVpnManagerTests
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);

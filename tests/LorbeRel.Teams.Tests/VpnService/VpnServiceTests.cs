@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
@@ -13,6 +16,7 @@ using LorbeRel.Teams.ServiceContracts.KillSwitch;
 using LorbeRel.Teams.ServiceContracts.Vpn.IkeV2;
 using LorbeRel.Teams.ServiceContracts.Vpn.Models;
 using LorbeRel.Teams.ServiceContracts.Vpn.OpenVpn;
+using LorbeRel.Teams.VpnService;
 using LorbeRel.Teams.VpnService.Boot;
 using LorbeRel.Teams.VpnService.Vpn;
 using LorbeRel.Teams.VpnService.Vpn.Certificates;
@@ -82,6 +86,21 @@ namespace LorbeRel.Teams.Tests.VpnService
         }
 
         [Fact]
+        public async Task StoppingTheServiceEndsTheOpenVpnEngineItStarted()
+        {
+            var service = _container.Resolve<IOpenVpnService>();
+            var earlierEngines = Engines().Select(p => p.Id).ToList();
+            await service.Connect(OpenVpnConfig("secret"), "alice");
+            Next(_caller.States, s => s.ConnectionState == VpnConnection.State.Connected);
+            var engine = Assert.Single(Engines(), p => !earlierEngines.Contains(p.Id));
+
+            _container.Resolve<App>().Stop();
+
+            Assert.True(engine.WaitForExit(1000));
+            Assert.Equal(VpnConnection.State.Disconnected, (await service.GetCurrentConnection()).connection.ConnectionState);
+        }
+
+        [Fact]
         public async Task OpenVpnRefusedCredentialsReachTheCallerAsAuthenticationError()
         {
             await _container.Resolve<IOpenVpnService>().Connect(OpenVpnConfig(""), "alice");
@@ -136,6 +155,24 @@ namespace LorbeRel.Teams.Tests.VpnService
 
         private void Register<T>(VpnEventsCallback<T> events) where T : class =>
             ((List<T>)typeof(VpnEventsCallback<T>).GetField("_callbacks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(events)).Add(_caller as T);
+
+        /// <summary>
+        /// Under Mono the engine stand-in runs as mono-sgen, so it is found by its command line.
+        /// </summary>
+        private static IEnumerable<Process> Engines() =>
+            Process.GetProcesses().Where(p => ReadOrEmpty($"/proc/{p.Id}/cmdline").Contains("openvpn-lorberelteams.exe"));
+
+        private static string ReadOrEmpty(string path)
+        {
+            try
+            {
+                return File.ReadAllText(path);
+            }
+            catch (IOException)
+            {
+                return "";
+            }
+        }
 
         private static T Next<T>(BlockingCollection<T> events, Func<T, bool> match = null)
         {
