@@ -327,6 +327,21 @@ namespace LorbeRel.Teams.Main
             callback(false);
         }
 
+        /// <summary>
+        /// The ✕ asks to quit without closing the window: the quit dialog hides it and Cancel shows
+        /// it again, and WPF refuses to show a window while its Closing runs. ForceClose closes it.
+        /// </summary>
+        public override void TryClose(bool? dialogResult = null)
+        {
+            if (_isForceClosing)
+            {
+                base.TryClose(dialogResult);
+                return;
+            }
+
+            CanClose(_ => { });
+        }
+
         public void ForceClose()
         {
             _isForceClosing = true;

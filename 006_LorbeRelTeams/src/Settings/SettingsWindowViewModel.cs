@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
@@ -57,6 +58,23 @@ namespace LorbeRel.Teams.Settings
             return Task.FromResult((ExpandoObject) settings);
         }
 
+        /// <summary>
+        /// A close by the user shows the main window while this one is still open, since WPF ends
+        /// the app as its last window closes.
+        /// </summary>
+        public override void CanClose(Action<bool> callback)
+        {
+            base.CanClose(canClose =>
+            {
+                if (canClose && !_isForceClosing)
+                {
+                    _events.PublishAndForget(new GoToMainCmd());
+                }
+
+                callback(canClose);
+            });
+        }
+
         protected override void OnViewAttached(object view, object context)
         {
             base.OnViewAttached(view, context);
@@ -97,11 +115,6 @@ namespace LorbeRel.Teams.Settings
 
             base.OnDeactivate(close);
             _screensHelper.LogViewModelDeactivated();
-
-            if (close && !_isForceClosing)
-            {
-                _events.PublishAndForget(new GoToMainCmd());
-            }
         }
     }
 }
