@@ -171,6 +171,7 @@ namespace LorbeRel.Teams.Tests.Infrastructure
 
             await Eventually(() => _h.Published<UserLoggedOutEvent>().Any());
             Assert.False(await _h.Get<ICurrentUserStateRepository>().Exists<B2BTokens>());
+            Assert.Single(_h.Published<TokensDeletedEvent>());
         }
 
         [Fact]

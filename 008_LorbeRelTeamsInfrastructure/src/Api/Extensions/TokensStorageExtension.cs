@@ -1,3 +1,4 @@
+using System.Threading;
 using System.Threading.Tasks;
 using DalnoTro.ClientApiSdk.Extensions.TokensStorage;
 using DalnoTro.Utils;
@@ -12,12 +13,14 @@ namespace LorbeRel.Teams.Infrastructure.Api.Extensions
     /// <summary>
     /// Keeps the session tokens as encrypted B2BTokens in the current user's state, where the
     /// domain's User looks for them, and tells the domain when they are deleted: by sign-out or
-    /// because the renew token was refused.
+    /// because the renew token was refused. Every API client deletes at once when the renew token
+    /// is refused, so the domain is told only by the call that finds tokens stored.
     /// </summary>
     public class TokensStorageExtension : ITokensStorageExtension<TokensWith2Fa>
     {
         private readonly ICurrentUserStateRepository _repository;
         private readonly IEvents _events;
+        private readonly SemaphoreSlim _deleting = new SemaphoreSlim(1, 1);
 
         public TokensStorageExtension(ICurrentUserStateRepository repository, IEvents events)
         {
@@ -49,7 +52,17 @@ namespace LorbeRel.Teams.Infrastructure.Api.Extensions
 
         public async Task DeleteTokens()
         {
-            await _repository.DeleteSingle<B2BTokens>();
+            await _deleting.WaitAsync();
+            try
+            {
+                if (!await _repository.Exists<B2BTokens>())
+                    return;
+                await _repository.DeleteSingle<B2BTokens>();
+            }
+            finally
+            {
+                _deleting.Release();
+            }
             await _events.Publish(new TokensDeletedEvent());
         }
     }
