@@ -1,9 +1,8 @@
 // Stand-in for Caliburn.Micro 3.2.0: the base of the application's bootstrapper. Initialize hands
-// the container lookup to view model location, runs Configure and joins the application's
-// startup, exit and unhandled exceptions to the overridable handlers.
+// the container lookup to view model location and joins the application's startup to the
+// overridable handler.
 using System;
 using System.Windows;
-using System.Windows.Threading;
 
 namespace Caliburn.Micro
 {
@@ -23,19 +22,12 @@ namespace Caliburn.Micro
 
             _isInitialized = true;
             IoC.GetInstance = GetInstance;
-            Configure();
 
             var application = Application.Current;
             if (application != null)
             {
                 application.Startup += OnStartup;
-                application.Exit += OnExit;
-                application.DispatcherUnhandledException += OnUnhandledException;
             }
-        }
-
-        protected virtual void Configure()
-        {
         }
 
         protected virtual object GetInstance(Type service, string key)
@@ -44,14 +36,6 @@ namespace Caliburn.Micro
         }
 
         protected virtual void OnStartup(object sender, StartupEventArgs e)
-        {
-        }
-
-        protected virtual void OnExit(object sender, EventArgs e)
-        {
-        }
-
-        protected virtual void OnUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
         }
     }

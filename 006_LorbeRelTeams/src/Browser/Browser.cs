@@ -10,18 +10,16 @@ using LorbeRel.Teams.Domain.User.Events;
 namespace LorbeRel.Teams.Browser
 {
     /// <summary>
-    /// Opens the provider's sign-in page the domain asks for, the help page and pages of the web
-    /// site in the default browser.
+    /// Opens the provider's sign-in page the domain asks for and the help page in the default
+    /// browser.
     /// </summary>
     public class Browser : IBrowser, IListen<RedirectUserToLoginUrlEvent>
     {
-        private readonly Uri _baseUrl;
         private readonly Uri _helpUrl;
         private readonly ILog _log;
 
-        public Browser(Uri baseUrl, Uri helpUrl, ILog log)
+        public Browser(Uri helpUrl, ILog log)
         {
-            _baseUrl = baseUrl;
             _helpUrl = helpUrl;
             _log = log;
         }
@@ -36,14 +34,12 @@ namespace LorbeRel.Teams.Browser
             Open(_helpUrl);
         }
 
-        public void Open(Uri uri)
+        private void Open(Uri uri)
         {
-            // An absolute uri is kept as it is; a relative one is joined to the web site's address.
-            var absoluteUri = new Uri(_baseUrl, uri);
             try
             {
                 // The shell opens an http(s) address with the default browser.
-                Process.Start(new ProcessStartInfo(absoluteUri.AbsoluteUri) {UseShellExecute = true});
+                Process.Start(new ProcessStartInfo(uri.AbsoluteUri) {UseShellExecute = true});
             }
             catch (Exception e)
             {

@@ -218,14 +218,7 @@ namespace LorbeRel.Teams.Main
         public void GetHelpButton()
         {
             Log.UiAction(UiIntent.OtherButton, nameof(GetHelpButton));
-            try
-            {
-                _browser.OpenHelp();
-            }
-            catch (DomainException ex)
-            {
-                _dialogs.ShowErrorDefaultDescription(() => Texts.ErrorOpeningBrowserTitle, ex: ex);
-            }
+            _browser.OpenHelp();
         }
 
         #region EventHandling

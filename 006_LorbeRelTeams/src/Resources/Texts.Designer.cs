@@ -769,15 +769,6 @@ namespace LorbeRel.Teams.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to open the browser.
-        /// </summary>
-        public static string ErrorOpeningBrowserTitle {
-            get {
-                return ResourceManager.GetString("ErrorOpeningBrowserTitle", resourceCulture);
-            }
-        }
-        
-        /// <summary>
         ///   Looks up a localized string similar to Use up to 40 letters, digits, dots, underscores or hyphens..
         /// </summary>
         public static string ErrorOrganizationFormat {
@@ -828,15 +819,6 @@ namespace LorbeRel.Teams.Resources {
         public static string ErrorUpdateCheckFailedTitle {
             get {
                 return ResourceManager.GetString("ErrorUpdateCheckFailedTitle", resourceCulture);
-            }
-        }
-        
-        /// <summary>
-        ///   Looks up a localized string similar to Unable to install the update.
-        /// </summary>
-        public static string ErrorUpdateFailedTitle {
-            get {
-                return ResourceManager.GetString("ErrorUpdateFailedTitle", resourceCulture);
             }
         }
         

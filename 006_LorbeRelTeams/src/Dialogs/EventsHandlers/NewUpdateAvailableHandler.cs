@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using DalnoTro.Utils;
 using LorbeRel.Teams.Domain.Events;
-using LorbeRel.Teams.Domain.Exceptions;
 using LorbeRel.Teams.Domain.Timer;
 using LorbeRel.Teams.Domain.Updates;
 using LorbeRel.Teams.General;
@@ -54,22 +53,10 @@ namespace LorbeRel.Teams.Dialogs.EventsHandlers
                 () => e.UpdateInfo.Description,
                 primaryButtonText: () => Texts.ButtonUpdate,
                 secondaryButtonText: e.IsForceUpdate ? null : (Expression<Func<string>>) (() => Texts.ButtonDoLater),
-                primaryButtonAction: Update,
+                primaryButtonAction: _updates.Update,
                 secondaryButtonAction: remindLater,
                 closeAction: e.IsForceUpdate ? null : remindLater,
                 isCloseButtonHidden: e.IsForceUpdate));
-        }
-
-        private async Task Update()
-        {
-            try
-            {
-                await _updates.Update();
-            }
-            catch (DomainException ex)
-            {
-                _dialogs.ShowErrorDefaultDescription(() => Texts.ErrorUpdateFailedTitle, ex: ex);
-            }
         }
     }
 }
