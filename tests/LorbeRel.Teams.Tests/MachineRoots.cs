@@ -1,7 +1,7 @@
 using System;
-using System.IO;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
-using DalnoTro.IkeV2NetworkSdk;
+using LorbeRel.Teams.VpnService.Vpn.Certificates;
 
 namespace LorbeRel.Teams.Tests
 {
@@ -11,15 +11,11 @@ namespace LorbeRel.Teams.Tests
     /// </summary>
     internal static class MachineRoots
     {
-        public static X509Certificate2 BundledRoot()
-        {
-            using (var stream = typeof(IkeV2VpnManager<>).Assembly.GetManifestResourceStream("DalnoTro.IkeV2NetworkSdk.DalnoTroCA.der"))
-            using (var bytes = new MemoryStream())
-            {
-                stream.CopyTo(bytes);
-                return new X509Certificate2(bytes.ToArray());
-            }
-        }
+        /// <summary>
+        /// The root as the service's certificate store loads it.
+        /// </summary>
+        public static X509Certificate2 BundledRoot() =>
+            (X509Certificate2)typeof(CertificateStore).GetMethod("LoadRootCertificate", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 
         public static bool Contains(X509Certificate2 certificate)
         {

@@ -172,7 +172,7 @@ namespace LorbeRel.Teams.Tests.Domain
             return timer;
         }
 
-        private sealed class Recorder : IListen<object>
+        internal sealed class Recorder : IListen<object>
         {
             private readonly List<object> _published;
             public Recorder(List<object> published) => _published = published;

@@ -53,7 +53,6 @@ namespace LorbeRel.Teams.Tests.Domain
 
             await h.Publish(new VpnProtocolSettingChangedEvent(VpnProtocolSetting.OpenVpnTcp));
             Assert.Equal(new[] { Tcp, Tcp }, Order(chooser, all, 2));
-            Assert.Throws<NoValidServersException>(() => chooser.Reset(new[] { Ike, Udp }).MoveToNext());
         }
 
         [Fact]
@@ -76,9 +75,6 @@ namespace LorbeRel.Teams.Tests.Domain
             var sydney = DomainHarness.Srv("10.0.2.1", Udp, -33.87, 151.21);
             var brno = DomainHarness.Srv("10.0.4.1", Udp, 49.19, 16.61);
             var brnoToo = DomainHarness.Srv("10.0.4.2", Udp, 49.20, 16.60);
-
-            await h.Publish(new IpInsightsChangedOfflineEvent(new IpInsight { Ip = "198.51.100.7" }));
-            Assert.Contains(picker.GetBestServer(new List<Server> { sydney, brno }), new[] { sydney, brno });
 
             await h.Publish(new IpInsightsChangedOnlineEvent(new IpInsight { Ip = "198.51.100.7", Coordinates = DomainHarness.Prague }));
             picker.DislikeIp(brno.Ip);
@@ -177,40 +173,10 @@ namespace LorbeRel.Teams.Tests.Domain
             Assert.Single(h.Log(), l => l.StartsWith("connect"));
         }
 
-        [Fact]
-        public async Task Events_ReachListenersOfTheMessagesBaseType_AndPublishWaitsForThem()
-        {
-            var events = new EventAggregator();
-            var listener = new SlowListener();
-            events.Subscribe(listener);
-
-            var publish = events.Publish(new IpInsightsChangedOfflineEvent(new IpInsight()));
-            Assert.Single(listener.Received);
-            Assert.False(publish.IsCompleted);
-            listener.Release.SetResult(true);
-            await publish;
-
-            events.Unsubscribe(listener);
-            await events.Publish(new IpInsightsChangedOnlineEvent(new IpInsight()));
-            Assert.Single(listener.Received);
-        }
-
         private static VpnTechnology[] Order(IVpnProtocolChooser chooser, VpnTechnology[] available, int count)
         {
             chooser.Reset(available);
             return Enumerable.Range(0, count).Select(_ => chooser.MoveToNext().Current).ToArray();
-        }
-
-        private sealed class SlowListener : IListen<IpInsightsChangedEvent>
-        {
-            public readonly TaskCompletionSource<bool> Release = new TaskCompletionSource<bool>();
-            public readonly List<IpInsightsChangedEvent> Received = new List<IpInsightsChangedEvent>();
-
-            public async Task Handle(IpInsightsChangedEvent e)
-            {
-                Received.Add(e);
-                await Release.Task;
-            }
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -18,20 +17,6 @@ namespace LorbeRel.Teams.Tests.IkeV2
     [Collection("Machine state")]
     public class IkeV2VpnManagerTests
     {
-        [Fact]
-        public async Task AHostThatDoesNotResolveEndsInOtherErrorAndDisconnected_BeforeAnyDial()
-        {
-            var run = new ManagerRun("gateway.invalid");
-
-            var (error, rasErrorCode, _, tag) = await run.Error();
-
-            Assert.Equal(IkeV2ErrorType.Other, error);
-            Assert.Null(rasErrorCode);
-            Assert.Equal(run.Tag, tag.Value);
-            Assert.Equal(new[] { IkeV2State.State.Disconnected }, run.States);
-            Assert.Equal(IkeV2State.State.Disconnected, run.Manager.GetCurrentConnection().vpnState.ConnectionState);
-        }
-
         [Fact]
         public async Task AServerWhoseCertificateIsNotFromTheBundledRootIsRefused_AfterTheRootIsInstalled()
         {

@@ -81,7 +81,7 @@ namespace LorbeRel.Teams.Tests.Infrastructure
                 .AsImplementedInterfaces().SingleInstance();
             _container = builder.Build();
 
-            Get<IEvents>().Subscribe(new Recorder(_published));
+            Get<IEvents>().Subscribe(new DomainHarness.Recorder(_published));
         }
 
         public T Get<T>() => _container.Resolve<T>();
@@ -109,18 +109,6 @@ namespace LorbeRel.Teams.Tests.Infrastructure
             foreach (var folder in new[] { Folder, Path.Combine(Path.GetTempPath(), "FlareNet", UpdateChannel) })
             {
                 try { Directory.Delete(folder, true); } catch (IOException) { }
-            }
-        }
-
-        private sealed class Recorder : IListen<object>
-        {
-            private readonly List<object> _published;
-            public Recorder(List<object> published) => _published = published;
-
-            public Task Handle(object e)
-            {
-                lock (_published) _published.Add(e);
-                return Task.CompletedTask;
             }
         }
     }

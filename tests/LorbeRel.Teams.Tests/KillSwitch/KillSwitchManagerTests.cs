@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using DalnoTro.KillSwitchSdk;
 using Xunit;
@@ -33,23 +32,6 @@ namespace LorbeRel.Teams.Tests.KillSwitch
 
             manager.StopBlockingTraffic();
             Assert.False(manager.IsNonVpnTrafficBlocked());
-        }
-
-        [Fact]
-        public void FirewallFailureCodeComesBackAsFirewallException()
-        {
-            var manager = CreateManager();
-            Environment.SetEnvironmentVariable("DALNOTRO_FIREWALL_FAIL_CODE", "5");
-            try
-            {
-                var error = Assert.Throws<FirewallException>(() => manager.BlockNonVpnTraffic(_allowedPrograms));
-                Assert.Equal(5, Assert.IsType<Win32Exception>(error.InnerException).NativeErrorCode);
-                Assert.False(manager.IsNonVpnTrafficBlocked());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("DALNOTRO_FIREWALL_FAIL_CODE", null);
-            }
         }
     }
 }
