@@ -89,23 +89,19 @@ namespace LorbeRel.Teams.Tests.IkeV2
 
             public ManagerRun(string hostName)
             {
-                Tag = new VpnStateGatewayInfo { HostName = hostName, GatewayId = 7, ConnectAttemptId = 1 };
-                Manager = new IkeV2VpnManager<VpnStateGatewayInfo>("LorbeRel Teams IKEv2 Connection", 2);
-                Manager.ErrorOccured += (_, args) => _error.TrySetResult(args);
-                Manager.VpnStateChanged += (_, args) =>
+                var tag = new VpnStateGatewayInfo { HostName = hostName, GatewayId = 7, ConnectAttemptId = 1 };
+                var manager = new IkeV2VpnManager<VpnStateGatewayInfo>("LorbeRel Teams IKEv2 Connection", 2);
+                manager.ErrorOccured += (_, args) => _error.TrySetResult(args);
+                manager.VpnStateChanged += (_, args) =>
                 {
                     _states.Enqueue(args.connectionState.ConnectionState);
-                    if (args.connectionState.ConnectionState == IkeV2State.State.Disconnected && Equals(args.tag.IfNull(null), Tag))
+                    if (args.connectionState.ConnectionState == IkeV2State.State.Disconnected && Equals(args.tag.IfNull(null), tag))
                     {
                         _disconnected.TrySetResult(true);
                     }
                 };
-                Manager.Connect(new IkeV2VpnConnectionConfig<VpnStateGatewayInfo>(hostName, "member", "secret", Tag));
+                manager.Connect(new IkeV2VpnConnectionConfig<VpnStateGatewayInfo>(hostName, "member", "secret", tag));
             }
-
-            public VpnStateGatewayInfo Tag { get; }
-
-            public IkeV2VpnManager<VpnStateGatewayInfo> Manager { get; }
 
             public IkeV2State.State[] States => _states.ToArray();
 
