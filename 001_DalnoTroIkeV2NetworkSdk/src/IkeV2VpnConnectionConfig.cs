@@ -69,5 +69,11 @@ namespace DalnoTro.IkeV2NetworkSdk
 
             return isEqual;
         }
+
+        public override bool Equals(object obj) => Equals(obj as IkeV2VpnConnectionConfig<T>);
+
+        public override int GetHashCode() =>
+            HostName.GetHashCode() ^ Username.GetHashCode() ^ Password.GetHashCode() ^ (Tag?.GetHashCode() ?? 0)
+            ^ DnsHost.GetHashCode() ^ AlternativeDnsHost.GetHashCode();
     }
 }

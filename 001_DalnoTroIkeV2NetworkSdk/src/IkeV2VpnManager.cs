@@ -450,12 +450,19 @@ namespace DalnoTro.IkeV2NetworkSdk
 		private bool ValidateCertCallback(HttpRequestMessage request, X509Certificate2 certificate, X509Chain chain,
 			SslPolicyErrors policyErrors)
 		{
+			// A certificate for another host name is refused whatever its chain; the chain status
+			// does not report the name, only the policy errors do.
+			if ((policyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+			{
+				return false;
+			}
+
 			if (chain.ChainStatus.Length == 0)
 			{
 				return VerifyChain(chain);
 			}
 
-			// Any status other than UntrustedRoot (expired, name mismatch, revoked and so on)
+			// Any status other than UntrustedRoot (expired, revoked and so on)
 			// rejects the server outright. Only a chain whose sole problem is an unknown root is
 			// retried after installing the bundled root.
 			var validationResultExceptUnstrustedRoot = chain.ChainStatus.Any(s => s.Status != X509ChainStatusFlags.UntrustedRoot);

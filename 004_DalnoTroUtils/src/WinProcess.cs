@@ -12,20 +12,22 @@ namespace DalnoTro.Utils
     {
       try
       {
-        Process process = Start(command, arguments);
-        if (process == null)
+        using (Process process = Start(command, arguments))
         {
-          // -1 is returned when Process.Start gives back no new process.
-          return -1;
-        }
-        else
-        {
-          WireProcessOutputLogging(process, outputLogger, errorLogger);
-          await WaitForExitAsync(process);
-          // Only a non-zero exit code is logged, and it goes to the output logger.
-          if (process.ExitCode != 0)
-            outputLogger(string.Format("{0} exit code was {1}", command, process.ExitCode));
-          return process.ExitCode;
+          if (process == null)
+          {
+            // -1 is returned when Process.Start gives back no new process.
+            return -1;
+          }
+          else
+          {
+            WireProcessOutputLogging(process, outputLogger, errorLogger);
+            await WaitForExitAsync(process);
+            // Only a non-zero exit code is logged, and it goes to the output logger.
+            if (process.ExitCode != 0)
+              outputLogger(string.Format("{0} exit code was {1}", command, process.ExitCode));
+            return process.ExitCode;
+          }
         }
       }
       catch (TimeoutException exception)
@@ -47,15 +49,17 @@ namespace DalnoTro.Utils
     {
       try
       {
-        Process process = StartAsAdmin(command, arguments);
-        if (process == null)
+        using (Process process = StartAsAdmin(command, arguments))
         {
-          return -1;
-        }
-        else
-        {
-          await WaitForExitAsync(process);
-          return process.ExitCode;
+          if (process == null)
+          {
+            return -1;
+          }
+          else
+          {
+            await WaitForExitAsync(process);
+            return process.ExitCode;
+          }
         }
       }
       catch (Win32Exception e)

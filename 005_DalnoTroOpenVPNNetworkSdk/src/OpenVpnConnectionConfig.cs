@@ -151,7 +151,8 @@ namespace DalnoTro.OpenVPNNetworkSdk
                     && other.DnsHost.Equals(DnsHost)
                     && other.AlternativeDnsHost.Equals(AlternativeDnsHost)
                     && other.SplitTunnelRoutes.SequenceEqual(SplitTunnelRoutes)
-                    && other.SplitTunnelMode == SplitTunnelMode;
+                    && other.SplitTunnelMode == SplitTunnelMode
+                    && other.IsNonVpnDnsBlocked == IsNonVpnDnsBlocked;
 
         /// <summary>
         /// Gets hash code for the object.

@@ -136,9 +136,11 @@ namespace DalnoTro.OpenVPNNetworkSdk
             try
             {
                 const string EnvironmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
-                // The key is opened read-only and is not disposed here.
-                var environmentKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(EnvironmentKey);
-                return environmentKey?.GetValue("PROCESSOR_ARCHITECTURE")?.ToString();
+                // The key is opened read-only and closed once the value is read.
+                using (var environmentKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(EnvironmentKey))
+                {
+                    return environmentKey?.GetValue("PROCESSOR_ARCHITECTURE")?.ToString();
+                }
             }
             catch (Exception)
             {

@@ -106,9 +106,11 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal
             }
             finally
             {
-                // A pending TAP repair means the failure came from a missing adapter; the connect
-                // is retried after the repair instead of disconnecting.
+                // A TAP repair started for this attempt means the failure came from a missing
+                // adapter; the connect is retried after the repair instead of disconnecting. The
+                // field is taken and cleared here, so a repair that already ended still counts.
                 var repairingTask = _repairingTapTask?.Task;
+                _repairingTapTask = null;
                 if (repairingTask != null)
                 {
                     await repairingTask;
@@ -118,6 +120,11 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal
                         // final Disconnect. The fix flag is not reset here, so repair runs at most
                         // once per ConnectToNewOpenVpnProcess call.
                         await ConnectToNewOpenVpnProcessInternal(config, cancellationToken);
+                    }
+                    else
+                    {
+                        // A connect cancelled during the repair is not retried, so it ends here.
+                        Disconnect();
                     }
                 }
                 else
@@ -192,13 +199,11 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal
         private void StartTapRepairAsync()
         {
             // The continuation runs whether Ensure succeeds or fails, so a waiting connect is
-            // always released. The null passed to Ensure is kept as it is.
+            // always released. It completes the source of this repair and leaves the field to the
+            // connect's finally. The null passed to Ensure is kept as it is.
+            var repairingTapTask = _repairingTapTask;
             Task.Run(() => _tapAdapter.Ensure(null))
-                .ContinueWith(t =>
-                {
-                    _repairingTapTask?.TrySetResult(true);
-                    _repairingTapTask = null;
-                });
+                .ContinueWith(t => repairingTapTask.TrySetResult(true));
         }
 
         private void ChangeState(OpenVpnConnectionState vpnConnectionState)

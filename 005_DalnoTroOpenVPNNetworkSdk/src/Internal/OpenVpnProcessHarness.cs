@@ -56,6 +56,8 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal
             // never reported for this one.
             _lastRouteGateway = null;
             _lastServerEndpoint = null;
+            // The previous connection's process has ended by now; its handle and pipes are freed.
+            _lastProcess?.Dispose();
             _lastProcess = CreateOpenVpnProcess(managementPort, managementPassword.HasValue);
             try
             {

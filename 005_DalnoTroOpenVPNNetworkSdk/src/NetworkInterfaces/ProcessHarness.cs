@@ -34,10 +34,12 @@ namespace DalnoTro.OpenVPNNetworkSdk.NetworkInterfaces
             }
             catch (Exception e)
             {
-                // Dispose happens only on failure. A process that ran successfully is left
-                // undisposed.
-                process.Dispose();
                 _logErrorAction($"Failed to run process for {exePath}.", e);
+            }
+            finally
+            {
+                // Disposed after a run or a failure alike, which frees its handle and pipes.
+                process.Dispose();
             }
         }
 

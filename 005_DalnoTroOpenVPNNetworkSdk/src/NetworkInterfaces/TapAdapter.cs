@@ -34,11 +34,11 @@ namespace DalnoTro.OpenVPNNetworkSdk.NetworkInterfaces
         {
             SafeActionOnTapAdapter(() =>
             {
-                // The root folder is stored in a field that DevconPath and DriverPath read. It is
-                // set outside the lock, so concurrent calls can overwrite it.
-                _driversRootFolderPath = driverRootPath ?? DefaultDriversRootFolderPath;
                 lock (_lock)
                 {
+                    // The root folder is stored in a field that DevconPath and DriverPath read. It
+                    // is set under the lock, so a concurrent call cannot change it midway.
+                    _driversRootFolderPath = driverRootPath ?? DefaultDriversRootFolderPath;
                     // The adapter is installed first so that it exists when the metric is set on
                     // it.
                     EnsureTapAdapter();
@@ -51,10 +51,13 @@ namespace DalnoTro.OpenVPNNetworkSdk.NetworkInterfaces
         {
             SafeActionOnTapAdapter(() =>
             {
-                _driversRootFolderPath = driverRootPath ?? DefaultDriversRootFolderPath;
-                // The hardware ID is stripped of cmd metacharacters before it is placed into the
-                // command line.
-                RunCmd(@"/C """"" + DevconPath + @""" remove " + StripCmdSpecialCharacters(_tapHardwareId) + @" """);
+                lock (_lock)
+                {
+                    _driversRootFolderPath = driverRootPath ?? DefaultDriversRootFolderPath;
+                    // The hardware ID is stripped of cmd metacharacters before it is placed into
+                    // the command line.
+                    RunCmd(@"/C """"" + DevconPath + @""" remove " + StripCmdSpecialCharacters(_tapHardwareId) + @" """);
+                }
             });
         }
 

@@ -29,7 +29,9 @@ namespace LorbeRel.Teams.VpnService.Vpn
         public void Register()
         {
             Log.Info("Registering new callback");
-            _callbacks.Add(OperationContext.Current.GetCallbackChannel<T>());
+            // The list is changed only under its own lock, as a delivery copies and removes entries.
+            lock (_callbacks)
+                _callbacks.Add(OperationContext.Current.GetCallbackChannel<T>());
             Log.Info("Registered new callback");
         }
 
@@ -37,13 +39,17 @@ namespace LorbeRel.Teams.VpnService.Vpn
         {
             using (await _asyncLock.LockAsync())
             {
-                foreach (var callback in _callbacks.ToList())
+                List<T> callbacks;
+                lock (_callbacks)
+                    callbacks = _callbacks.ToList();
+                foreach (var callback in callbacks)
                 {
                     await _safeCallRetry
                         .OnFinalError(() =>
                                       {
                                           Log.Warn("SafeCall communication exception, removing callback");
-                                          _callbacks.Remove(callback);
+                                          lock (_callbacks)
+                                              _callbacks.Remove(callback);
                                       })
                         .IgnoreIfAllFail(() =>
                                          {

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -68,6 +69,31 @@ namespace LorbeRel.Teams.Tests.ClientApi
                 Assert.Equal((HttpStatusCode)status, thrown.HttpStatusCode);
                 Assert.Equal(body, thrown.HttpResponseBody);
                 Assert.Equal("10.0.0.1", server.Requests().Single().Query["ip"]);
+            }
+        }
+
+        [Fact]
+        public async Task ABodyThatStallsAfterTheHeaders_TimesOutAsANetworkError()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+                var api = new ClientApiSdk(new Configuration("app-identity", url, url, null, 1), new DefaultTokensStorageExtension<Tokens>(new FileInfo(_tokensFile)));
+                var request = api.IpManager.GetIpInsights(IPAddress.Parse("10.0.0.1"));
+                using (var client = await listener.AcceptTcpClientAsync())
+                {
+                    var headers = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 100\r\n\r\n{");
+                    await client.GetStream().WriteAsync(headers, 0, headers.Length);
+
+                    Assert.Same(request, await Task.WhenAny(request, Task.Delay(TimeSpan.FromSeconds(10))));
+                    await Assert.ThrowsAsync<NetworkException>(() => request);
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 

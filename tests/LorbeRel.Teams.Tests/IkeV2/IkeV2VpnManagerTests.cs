@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -45,6 +46,17 @@ namespace LorbeRel.Teams.Tests.IkeV2
                     MachineRoots.With(store => store.Remove(bundledRoot));
                 }
             }
+        }
+
+        [Fact]
+        public void ConfigsOfEqualContent_AreEqualAsObjectsAndAsKeys()
+        {
+            var tag = new VpnStateGatewayInfo { HostName = "vpn.example", GatewayId = 7, ConnectAttemptId = 1 };
+            object config = new IkeV2VpnConnectionConfig<VpnStateGatewayInfo>("vpn.example", "member", "secret", tag);
+            var same = new IkeV2VpnConnectionConfig<VpnStateGatewayInfo>("vpn.example", "member", "secret", tag, IPAddress.Any);
+
+            Assert.True(config.Equals(same));
+            Assert.Contains(same, new HashSet<object> { config });
         }
 
         /// <summary>

@@ -227,7 +227,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
                 await SendMessage("hold release");
         }
 
-        private async Task SendUsername() => await SendMessage("username 'Auth' " + _username!);
+        private async Task SendUsername() => await SendMessage("username 'Auth' " + EscapeArgument(_username!));
 
         private async Task SendPassword() => await SendMessageWithPassword("password 'Auth' " + EscapeArgument(_password!));
 
@@ -303,8 +303,8 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
         }
 
         /// <summary>
-        /// Example: a "b\c" becomes "a\ b\\c" inside quotes, which keeps the password one argument
-        /// to OpenVPN's parser.
+        /// Example: a "b\c" becomes "a\ b\\c" inside quotes, which keeps the username or password
+        /// one argument to OpenVPN's parser.
         /// </summary>
         internal static string EscapeArgument(string value)
         {

@@ -11,7 +11,8 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
 {
     /// <summary>
     /// Wraps the OpenVPN management socket as a line-based channel. Lines left over from one socket
-    /// read are kept in _messagesQueue and returned before the socket is read again.
+    /// read are kept in _messagesQueue and returned before the socket is read again; the text after
+    /// the last line break is kept in _partialLine until the rest of its line arrives.
     /// </summary>
     internal class TcpManagementClient : IManagementStream
     {
@@ -21,6 +22,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
         private NetworkStream _stream;
 
         private readonly Queue<string> _messagesQueue = new Queue<string>();
+        private string _partialLine = "";
 
         public TcpManagementClient()
         {
@@ -29,6 +31,8 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
 
         public async Task Connect(string host, ManagementPortGenerator port, CancellationToken cancellationToken)
         {
+            // A client left by a failed attempt is closed before the retry replaces it.
+            _tcpClient?.Close();
             _tcpClient = _tcpClientFactory();
             await _tcpClient.ConnectAsync(host, port.CurrentPort);
             // Cancellation is checked only after the connect finishes, so the token cannot
@@ -62,12 +66,16 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
             // returns null.
             if (string.IsNullOrEmpty(message)) return null;
 
-            var lines = message.Split(new[] {Environment.NewLine}, StringSplitOptions.None).ToArray();
+            var lines = (_partialLine + message).Split(new[] {Environment.NewLine}, StringSplitOptions.None).ToArray();
 
-            foreach (var line in lines.Skip(1))
+            // Only text followed by a line break is a whole line, but for the management password
+            // prompt, which OpenVPN ends with none. Other text waits for the rest of its line;
+            // empty lines are dropped.
+            _partialLine = lines.Last().StartsWith("ENTER PASSWORD:") ? "" : lines.Last();
+            foreach (var line in lines.Take(_partialLine.Length == 0 ? lines.Length : lines.Length - 1).Where(line => line.Length > 0))
                 _messagesQueue.Enqueue(line);
 
-            return lines[0];
+            return _messagesQueue.Count > 0 ? _messagesQueue.Dequeue() : await ReadLine(cancellationToken);
         }
 
         public void Disconnect()
@@ -83,6 +91,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
             // Without this, lines read on an earlier connection would be returned after
             // reconnecting.
             _messagesQueue.Clear();
+            _partialLine = "";
         }
 
         private async Task<string> Read(CancellationToken cancellationToken)
