@@ -26,22 +26,37 @@ namespace LorbeRel.Teams.AttachedProperties
         }
 
         /// <summary>
-        /// Only switching to true on a TextBlock attaches the handlers.
+        /// Switching to true on a TextBlock attaches the handlers, switching to false detaches
+        /// them. They are detached first, so true set again never attaches them twice.
         /// </summary>
         private static void CenterBaselineChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((bool) e.NewValue)
+            if (d is TextBlock textBlock)
             {
-                if (d is TextBlock textBlock)
+                StopWatchingText(textBlock, System.EventArgs.Empty);
+                textBlock.Loaded -= WatchText;
+                textBlock.Unloaded -= StopWatchingText;
+                if ((bool) e.NewValue)
                 {
-                    CenterAllInlines(textBlock, System.EventArgs.Empty);
                     // Setting Text rebuilds the inlines, so alignment is reapplied after each Text
-                    // change and again on Loaded.
-                    TextBlockTextChangedDescriptor.AddValueChanged(textBlock, CenterAllInlines);
-                    textBlock.Loaded += CenterAllInlines;
+                    // change and again on Loaded. The shared descriptor holds every watched
+                    // TextBlock, so an unloaded one is let go and watched again when loaded.
+                    WatchText(textBlock, System.EventArgs.Empty);
+                    textBlock.Loaded += WatchText;
+                    textBlock.Unloaded += StopWatchingText;
                 }
             }
         }
+
+        private static void WatchText(object sender, System.EventArgs e)
+        {
+            CenterAllInlines(sender, e);
+            TextBlockTextChangedDescriptor.RemoveValueChanged(sender, CenterAllInlines);
+            TextBlockTextChangedDescriptor.AddValueChanged(sender, CenterAllInlines);
+        }
+
+        private static void StopWatchingText(object sender, System.EventArgs e) =>
+            TextBlockTextChangedDescriptor.RemoveValueChanged(sender, CenterAllInlines);
 
         /// <summary>
         /// One shared descriptor is used to watch Text on every TextBlock.

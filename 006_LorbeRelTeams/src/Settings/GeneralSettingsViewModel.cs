@@ -294,13 +294,27 @@ namespace LorbeRel.Teams.Settings
                         description: () => Texts.ReconnectNeededDescription,
                         primaryButtonText: () => Texts.ButtonOk,
                         secondaryButtonText: () => Texts.ButtonCancel,
-                        primaryButtonAction: async () => await _generalSettings.SetIsThreatBlockEnabled(!IsThreatBlockEnabled),
+                        primaryButtonAction: SaveThreatBlock,
                         secondaryButtonAction: () => SyncTask.Run(() => NotifyOfPropertyChange(() => IsThreatBlockEnabled)),
                         isCloseButtonHidden: true));
             }
             else
             {
-                await _generalSettings.SetIsThreatBlockEnabled(!IsThreatBlockEnabled);
+                await SaveThreatBlock();
+            }
+
+            // A failed save shows an error and moves the toggle back to the stored value.
+            async Task SaveThreatBlock()
+            {
+                try
+                {
+                    await _generalSettings.SetIsThreatBlockEnabled(!IsThreatBlockEnabled);
+                }
+                catch (DomainException e)
+                {
+                    _dialogs.ShowErrorDefaultDescription(() => "Setting not saved", null, e);
+                    NotifyOfPropertyChange(() => IsThreatBlockEnabled);
+                }
             }
         }
 

@@ -37,8 +37,10 @@ namespace LorbeRel.Teams.Domain.Exceptions
 
         public override string ToString()
         {
-            // The string is built once and cached. Later calls return the same text.
-            return _toString ??= $"-->{base.ToString()}\n-->InitialContent: {InitialContent}";
+            // The string is cached once the exception has been thrown. Text built before, as by
+            // the log in the constructor, is not kept, so it cannot hide the stack trace.
+            var text = _toString ?? $"-->{base.ToString()}\n-->InitialContent: {InitialContent}";
+            return StackTrace == null ? text : _toString = text;
         }
     }
 }

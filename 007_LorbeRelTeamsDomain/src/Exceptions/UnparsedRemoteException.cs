@@ -49,8 +49,8 @@ namespace LorbeRel.Teams.Domain.Exceptions
 
         public override string ToString()
         {
-            // The result is cached after the first build. Later changes to AdditionalInfo are not
-            // reflected.
+            // The result is cached after the first build once thrown. Later changes to
+            // AdditionalInfo are not reflected.
             if (_toString != null)
             {
                 return _toString;
@@ -73,7 +73,9 @@ namespace LorbeRel.Teams.Domain.Exceptions
                 infoBuilder.AppendLine("   " + pair.Key + ": " + pair.Value);
             }
 
-            return _toString = infoBuilder.ToString();
+            // Cached only once thrown, so text built before, as by the log in the constructor,
+            // cannot hide the stack trace.
+            return StackTrace == null ? infoBuilder.ToString() : _toString = infoBuilder.ToString();
         }
     }
 }

@@ -158,13 +158,13 @@ namespace LorbeRel.Teams.Domain.Gateways
             var gatewaysByProtocol = gateways.Where(ProtocolFilter).ToList();
 
             // A gateway is ranked by its nearest server. Servers without coordinates count as
-            // double.MaxValue, so a gateway with no located servers sorts last. Without a
-            // location, the list falls back to name order.
+            // double.MaxValue, so a gateway with no located servers, or with no servers at all,
+            // sorts last. Without a location, the list falls back to name order.
             var sortedGateways = _geoCoordinate.HasValue
                 ? gatewaysByProtocol.OrderBy(g =>
-                    g.Servers.Min(s => !s.GeoCoordinate.HasValue
+                    g.Servers.Select(s => !s.GeoCoordinate.HasValue
                         ? double.MaxValue
-                        : s.GeoCoordinate.Value.GetDistanceTo(_geoCoordinate.Value))).ToList()
+                        : s.GeoCoordinate.Value.GetDistanceTo(_geoCoordinate.Value)).DefaultIfEmpty(double.MaxValue).Min()).ToList()
                 : gatewaysByProtocol.OrderBy(g => g.Name).ToList();
 
             // Only gateways that pass the protocol filter are indexed. ToDictionary throws if two

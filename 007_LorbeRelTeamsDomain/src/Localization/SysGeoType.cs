@@ -20,8 +20,9 @@ namespace LorbeRel.Teams.Domain.Localization
         GeoIsoUnNumber     = 0x000C,   // UN M.49 numeric code assigned to the geographic region
         GeoParent          = 0x000D,   // identifier for the geographic region that contains the location
         GeoDialingCode     = 0x000E,   // country code for phone numbers at the location
-        GeoCurrencySymbol  = 0x000F,   // currency symbol for monetary amounts
-        GeoName            = 0x0010,   // two-letter ISO 3166 abbreviation for the name of the nation
-        GeoId              = 0x0011,   // identifier for the current geographic location
+        GeoCurrencyCode    = 0x000F,   // three-letter ISO 4217 code for the currency
+        GeoCurrencySymbol  = 0x0010,   // currency symbol for monetary amounts
+        GeoName            = 0x0011,   // two-letter ISO 3166 abbreviation for the name of the nation
+        GeoId              = 0x0012,   // identifier for the current geographic location
     }
 }

@@ -288,17 +288,18 @@ namespace LorbeRel.Teams.Domain.Vpn
                 _vpnServiceTaskQueue
                     .Enqueue(async c =>
                     {
+                        // A retry cancelled while queued neither connects nor changes _lastState.
+                        if (c.IsCancellationRequested)
+                        {
+                            return;
+                        }
+
                         // A Connecting state is synthesized because the service does not emit one
                         // for this retry. It is stored as _lastState before observers see it.
                         var state = new VpnStateEventArgs(VpnState.Connecting, true, serverToReconnect, null);
                         lock (_lockObject)
                         {
                             _lastState = state;
-                        }
-
-                        if (c.IsCancellationRequested)
-                        {
-                            return;
                         }
 
                         _log.Info($"Emulating Connecting state and trying to reconnect to {serverToReconnect.HostName}");

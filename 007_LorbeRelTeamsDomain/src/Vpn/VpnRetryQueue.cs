@@ -82,9 +82,11 @@ namespace LorbeRel.Teams.Domain.Vpn
             // Each move gets a new attempt id. IsSameConnectionAttempt uses it to discard events
             // from earlier attempts.
             _connectionAttemptId++;
-            // The history and id are updated before CurrentServer is set, because setting
-            // CurrentServer rebuilds Current using the new _connectionAttemptId.
+            // The history and id are updated before Current is rebuilt, so it carries the new
+            // _connectionAttemptId, also when the same server instance is chosen again and the
+            // CurrentServer setter leaves Current as it was.
             CurrentServer = chosenServer;
+            UpdateCurrent();
 
             return this;
         }

@@ -72,6 +72,8 @@ namespace LorbeRel.Teams.Domain.Vpn
                 }
 
                 // Republish for other clients to notice state after login, before the VPN gateways get updated
+                // The state published before the login is no baseline for it, so it goes out even if unchanged.
+                _lastPublishedVpnStateChangedEvent = null;
                 StateChanged(this, vpnState);
             }
             catch (DomainException)

@@ -43,13 +43,22 @@ namespace LorbeRel.Teams.Infrastructure.Analytics
 
 		private async Task ProcessAll()
 		{
+			var drained = false;
 			await _lock.DoIfNotLocked(async () =>
 			{
+				drained = true;
 				while (_actionQueue.TryDequeue(out var action))
 				{
 					await ProcessOne(action);
 				}
 			});
+
+			// An action queued while this drain was ending found the lock held and was left; the
+			// drainer takes it after releasing the lock.
+			if (drained && !_actionQueue.IsEmpty)
+			{
+				await ProcessAll();
+			}
 		}
 	}
 }

@@ -60,6 +60,8 @@ namespace LorbeRel.Teams.Infrastructure.Analytics
 
         private readonly string _appTitle;
 
+        private readonly Random _random = new Random();
+
         private string _clientId;
 
         private string _osVersion;
@@ -90,7 +92,8 @@ namespace LorbeRel.Teams.Infrastructure.Analytics
         {
             await _actionsQueue.Enqueue(async () =>
             {
-                // Builds a new Random for every event, so each request gets its own "z" value.
+                // One Random for all events, so each request gets its own "z" value; Randoms made
+                // close together could share a seed.
                 await SendRequest(new Dictionary<string, string>
                 {
                     {"platform", "windows"},
@@ -100,7 +103,7 @@ namespace LorbeRel.Teams.Infrastructure.Analytics
                     {"ua", _osVersion ?? ""},
                     {"sr", $"{_screenWidth}x{_screenHeight}"},
                     {"geoid", _countryCode ?? ""},
-                    {"z", new Random().Next().ToString()},
+                    {"z", _random.Next().ToString()},
                     {"ec", category},
                     {"ea", action},
                     {"el", label}
@@ -130,7 +133,11 @@ namespace LorbeRel.Teams.Infrastructure.Analytics
             {
                 try
                 {
-                    await _httpClient.PostAsync("/v1/events", new FormUrlEncodedContent(fields), cancellationSource.Token);
+                    using (var response = await _httpClient.PostAsync("/v1/events", new FormUrlEncodedContent(fields), cancellationSource.Token))
+                    {
+                        // An error status is a failure too, reported below.
+                        response.EnsureSuccessStatusCode();
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -200,30 +200,38 @@ namespace LorbeRel.Teams.Infrastructure.ApiNotify
 		}
 
 		/// <summary>
-		/// async void, so an exception from Publish here is not seen by the timer that calls it.
+		/// async void, so an exception from Publish here is not seen by the timer that calls it;
+		/// it is logged here instead of ending the process.
 		/// </summary>
 		private async void PublishMessageQueue()
 		{
-			// CompareExchange reads and clears each flag in one step, so a flag set while a
-			// refresh is being published stays pending for the next run.
-			if (Interlocked.CompareExchange(ref _gatewaysChanged, 0, 1) == 1)
+			try
 			{
-				await _events.Publish(new ExpireDataCmd<List<Gateway>>());
-			}
+				// CompareExchange reads and clears each flag in one step, so a flag set while a
+				// refresh is being published stays pending for the next run.
+				if (Interlocked.CompareExchange(ref _gatewaysChanged, 0, 1) == 1)
+				{
+					await _events.Publish(new ExpireDataCmd<List<Gateway>>());
+				}
 
-			if (Interlocked.CompareExchange(ref _userServicesChanged, 0, 1) == 1)
-			{
-				await _events.Publish(new ExpireDataCmd<List<UserService>>());
-			}
+				if (Interlocked.CompareExchange(ref _userServicesChanged, 0, 1) == 1)
+				{
+					await _events.Publish(new ExpireDataCmd<List<UserService>>());
+				}
 
-			if (Interlocked.CompareExchange(ref _userRemoteSettingsChanged, 0, 1) == 1)
-			{
-				await _events.Publish(new ExpireDataCmd<UserRemoteSettings>());
-			}
+				if (Interlocked.CompareExchange(ref _userRemoteSettingsChanged, 0, 1) == 1)
+				{
+					await _events.Publish(new ExpireDataCmd<UserRemoteSettings>());
+				}
 
-			if (Interlocked.CompareExchange(ref _threatBlockDnsChanged, 0, 1) == 1)
+				if (Interlocked.CompareExchange(ref _threatBlockDnsChanged, 0, 1) == 1)
+				{
+					await _events.Publish(new ExpireDataCmd<ThreatBlockConfiguration>());
+				}
+			}
+			catch (Exception ex)
 			{
-				await _events.Publish(new ExpireDataCmd<ThreatBlockConfiguration>());
+				_log.Warn("Exception, while publishing the notified changes.", ex);
 			}
 		}
 

@@ -166,11 +166,12 @@ namespace LorbeRel.Teams.Infrastructure.ServiceChannel
         }
             
         /// <summary>
-        /// ObjectDisposedException counts because a closed or aborted proxy throws it on use.
+        /// ObjectDisposedException counts because a closed or aborted proxy throws it on use. A
+        /// FaultException is the service's own answer, not a failed communication, so it does not.
         /// </summary>
         private static bool IsCommunicationException(Exception ex)
         {
-            return ex is CommunicationException
+            return ex is CommunicationException && !(ex is FaultException)
                 || ex is TimeoutException
                 || ex is ObjectDisposedException;
         }

@@ -35,8 +35,16 @@ namespace LorbeRel.Teams.Infrastructure.ServiceChannel
             var channel = _channelFactory.Create<T>(_endpoint, this);
             Log.Info($"Registering callback for '{_endpoint}'");
             // Runs on every recreated channel, so callbacks are registered again after the service
-            // restarts; a failure here falls to the caller's retry.
-            await channel.Proxy.RegisterCallback();
+            // restarts; a failure here closes the channel and falls to the caller's retry.
+            try
+            {
+                await channel.Proxy.RegisterCallback();
+            }
+            catch
+            {
+                await channel.CloseAsync();
+                throw;
+            }
             Log.Info($"Registered callback for '{_endpoint}'");
             return channel;
         }

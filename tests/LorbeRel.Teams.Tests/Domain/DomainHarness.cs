@@ -376,6 +376,8 @@ namespace LorbeRel.Teams.Tests.Domain
         private readonly VpnTechnology[] _technologies;
         public VpnStateGatewayInfo Connected;
         public DnsServers LastDnsServers;
+        public readonly List<VpnStateGatewayInfo> Attempts = new List<VpnStateGatewayInfo>();
+        private bool _byAnotherOsUser;
 
         public FakeVpnAdapter(DomainHarness h, params VpnTechnology[] technologies)
         {
@@ -391,6 +393,7 @@ namespace LorbeRel.Teams.Tests.Domain
         public Task Connect(VpnStateGatewayInfo vpnStateGatewayInfo, ServiceCredentials serviceCredentials, DnsServers dnsServers)
         {
             LastDnsServers = dnsServers;
+            Attempts.Add(vpnStateGatewayInfo);
             _h.Record($"connect {vpnStateGatewayInfo.VpnProtocol} {vpnStateGatewayInfo.HostName}");
             var isUp = !_h.Unreachable.Contains(vpnStateGatewayInfo.HostName.Value);
             Connected = isUp ? vpnStateGatewayInfo : null;
@@ -420,7 +423,16 @@ namespace LorbeRel.Teams.Tests.Domain
         }
 
         public Task<VpnStateEventArgs> GetCurrentState() =>
-            Task.FromResult(new VpnStateEventArgs(Connected != null ? VpnState.Connected : VpnState.Disconnected, true, Connected));
+            Task.FromResult(new VpnStateEventArgs(Connected != null ? VpnState.Connected : VpnState.Disconnected, !_byAnotherOsUser, Connected));
+
+        /// <summary>
+        /// A connection that another Windows user of the machine started through the service.
+        /// </summary>
+        public void ConnectedByAnotherOsUser(VpnStateGatewayInfo info)
+        {
+            (Connected, _byAnotherOsUser) = (info, true);
+            OnStateChanged?.Invoke(this, new VpnStateEventArgs(VpnState.Connected, false, info));
+        }
 
         public void RaiseError(VpnError error) => OnErrorOccured?.Invoke(this, new VpnErrorEventArgs(error, null, "error", true, Connected));
     }

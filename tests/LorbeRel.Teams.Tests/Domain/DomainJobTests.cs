@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Security;
 using System.Threading.Tasks;
 using LorbeRel.Teams.Domain.Api;
 using LorbeRel.Teams.Domain.Api.Models;
@@ -107,10 +108,14 @@ namespace LorbeRel.Teams.Tests.Domain
         public async Task LoadsGatewaysSortedByDistance_ForTheChosenProtocol()
         {
             using var h = new DomainHarness();
+            h.Api.Gateways.Add(DomainHarness.Gw(9, "Empty", GatewayType.Private));
             await h.SignIn();
+            await h.Publish(new IpInsightsChangedOnlineEvent(h.Api.IpInsight));
+            await h.Get<IGateways>().ForceRefresh();
+            Assert.Equal("Empty", h.Published<GatewaysChangedEvent>().Last().GatewaysOrderedByDistance.Last().Name);
+
             var protocolSettings = h.Get<IVpnProtocolSettings>();
             await protocolSettings.SetVpnProtocol(VpnProtocolSetting.IkeV2, protocolSettings.GetConflict(VpnProtocolSetting.IkeV2));
-            await h.Publish(new IpInsightsChangedOnlineEvent(h.Api.IpInsight));
 
             await h.Get<IGateways>().ForceRefresh();
 
@@ -131,6 +136,7 @@ namespace LorbeRel.Teams.Tests.Domain
             await h.UntilConnected();
 
             Assert.Equal(new[] { "connect IkeV2 10.0.1.1", "connect IkeV2 10.0.1.1", "connect OpenUdp 10.0.1.2" }, h.Log().Where(l => l.StartsWith("connect")));
+            Assert.Equal(2, h.IkeV2.Attempts.Select(a => a.ConnectAttemptId).Distinct().Count());
             Assert.Equal("10.0.1.2", h.Get<ICurrentConnection>().ActiveInfo.HostName.Value);
 
             await h.Get<IVpn>().Disconnect();
@@ -302,6 +308,21 @@ namespace LorbeRel.Teams.Tests.Domain
             var notices = h.Published<VpnStateNotifyEvent>().Select(n => n.VpnStateChangedEvent).ToList();
             Assert.Equal(new[] { VpnState.Connected, VpnState.Disconnected }, notices.Select(n => n.State).ToArray());
             Assert.Equal("Vienna", notices.Last().VpnStateGatewayInfo.Value.DisplayName);
+        }
+
+        [Fact]
+        public async Task AConnectionOfAnotherOsUser_OutlastsSignOut_AndIsPublishedAgainAtSignIn()
+        {
+            using var h = new DomainHarness();
+            await h.Get<IUser>().Login("org", "u1@org.example", new SecureString());
+            h.IkeV2.ConnectedByAnotherOsUser(new VpnStateGatewayInfo("10.0.3.1", "Vienna", 3, GatewayType.Shared, VpnTechnology.IkeV2, 1));
+            await h.Get<IUser>().Logout();
+            var published = h.Published<VpnStateChangedEvent>().Count;
+
+            await h.Get<IUser>().Login("org", "u1@org.example", new SecureString());
+
+            Assert.DoesNotContain("disconnect 10.0.3.1", h.Log());
+            Assert.Contains(h.Published<VpnStateChangedEvent>().Skip(published), e => e.State == VpnState.Connected);
         }
 
         [Fact]

@@ -173,6 +173,18 @@ namespace LorbeRel.Teams.Tests.Domain
             Assert.Single(h.Log(), l => l.StartsWith("connect"));
         }
 
+        [Fact]
+        public void NoCredentialsOrUserInfo_EqualsNullOnly()
+        {
+            ServiceCredentials noCredentials = null;
+            UserInfo noUser = null;
+
+            Assert.True(noCredentials == null);
+            Assert.False(noCredentials != null);
+            Assert.True(noUser == null);
+            Assert.False(new UserInfo { Identifier = "u1", Email = "u1@org.example" } == noUser);
+        }
+
         private static VpnTechnology[] Order(IVpnProtocolChooser chooser, VpnTechnology[] available, int count)
         {
             chooser.Reset(available);

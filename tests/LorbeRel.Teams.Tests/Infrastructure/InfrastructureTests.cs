@@ -8,13 +8,18 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Authentication;
+using System.ServiceModel;
 using System.Threading.Tasks;
 using DalnoTro.Utils;
 using LorbeRel.Teams.Domain.Api.Models;
 using LorbeRel.Teams.Domain.ApiNotify;
+using LorbeRel.Teams.Domain.Events;
 using LorbeRel.Teams.Domain.Exceptions;
 using LorbeRel.Teams.Domain.Repository;
 using LorbeRel.Teams.Domain.Updates;
+using LorbeRel.Teams.Infrastructure.KillSwitch;
+using LorbeRel.Teams.Infrastructure.ServiceChannel;
+using LorbeRel.Teams.Tests.Domain;
 using MQTTnet.Exceptions;
 using Xunit;
 
@@ -84,6 +89,17 @@ namespace LorbeRel.Teams.Tests.Infrastructure
             _h.Server.On("GET /win/latest/update.xml", 503, "");
 
             await Assert.ThrowsAsync<NetworkException>(() => _h.Get<IUpdater>().GetUpdate());
+        }
+
+        [Fact]
+        public async Task AFaultFromTheService_ReachesTheCallerWithoutRetrying()
+        {
+            var killSwitch = new KillSwitchService(_h.Get<IEvents>(), new FakeLog(), new FaultingChannels());
+
+            var call = killSwitch.BlockNonVpnTraffic();
+
+            Assert.Same(call, await Task.WhenAny(call, Task.Delay(TimeSpan.FromSeconds(10))));
+            await Assert.ThrowsAsync<ServiceFaultException>(() => call);
         }
 
         [Fact]
@@ -163,6 +179,41 @@ namespace LorbeRel.Teams.Tests.Infrastructure
                     }
                 }
             }
+        }
+
+        private sealed class FaultingChannels : IInprocChannelFactory
+        {
+            public SafeChannel<T> Create<T>(string endpoint, object callback) where T : class => Create<T>(endpoint);
+
+            public SafeChannel<T> Create<T>(string endpoint) where T : class => new SafeChannel<T>((T)(object)new FaultingKillSwitch());
+        }
+
+        /// <summary>
+        /// A kill switch channel whose service answers each call with a fault, as WCF does for an
+        /// error the service does not map to a fault contract.
+        /// </summary>
+        private sealed class FaultingKillSwitch : ServiceContracts.KillSwitch.IKillSwitchService, ICommunicationObject
+        {
+            public Task BlockNonVpnTraffic() => Task.FromException(new FaultException("The server was unable to process the request."));
+            public Task StopBlockingTraffic() => BlockNonVpnTraffic();
+
+            public CommunicationState State => CommunicationState.Opened;
+            public event EventHandler Closed { add { } remove { } }
+            public event EventHandler Closing { add { } remove { } }
+            public event EventHandler Faulted { add { } remove { } }
+            public event EventHandler Opened { add { } remove { } }
+            public event EventHandler Opening { add { } remove { } }
+            public void Abort() { }
+            public void Close() => Abort();
+            public void Close(TimeSpan timeout) => Abort();
+            public IAsyncResult BeginClose(AsyncCallback callback, object state) => throw new NotSupportedException();
+            public IAsyncResult BeginClose(TimeSpan timeout, AsyncCallback callback, object state) => throw new NotSupportedException();
+            public void EndClose(IAsyncResult result) => throw new NotSupportedException();
+            public void Open() { }
+            public void Open(TimeSpan timeout) { }
+            public IAsyncResult BeginOpen(AsyncCallback callback, object state) => throw new NotSupportedException();
+            public IAsyncResult BeginOpen(TimeSpan timeout, AsyncCallback callback, object state) => throw new NotSupportedException();
+            public void EndOpen(IAsyncResult result) => throw new NotSupportedException();
         }
     }
 }

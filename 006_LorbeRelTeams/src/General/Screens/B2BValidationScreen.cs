@@ -68,7 +68,16 @@ namespace LorbeRel.Teams.General.Screens
         public string MainError
         {
             get => _mainError;
-            private set => Set(ref _mainError, value);
+            private set
+            {
+                // A new or cleared text is told to the fields that show it, or to the whole screen
+                // when it has no fields, even when the association itself stays the same.
+                if (Set(ref _mainError, value))
+                {
+                    (_associatedProperties.Length > 0 ? _associatedProperties : new string[] { null })
+                        .Apply(p => ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(p)));
+                }
+            }
         }
 
         private string[] AssociatedProperties

@@ -12,7 +12,7 @@ namespace LorbeRel.Teams.Styles.Assets
                 new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender));
         public static readonly DependencyProperty EndAngleProperty =
             DependencyProperty.Register("EndAngle", typeof(double), typeof(Arc),
-                new FrameworkPropertyMetadata(Math.PI / 2, FrameworkPropertyMetadataOptions.AffectsRender));
+                new FrameworkPropertyMetadata(90.0, FrameworkPropertyMetadataOptions.AffectsRender));
 
         public double StartAngle
         {

@@ -18,7 +18,7 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
         /// </summary>
         public override string ToString()
         {
-            return base.ToString() + _version;
+            return base.ToString() + " " + _version;
         }
     }
 }

@@ -9,7 +9,7 @@ namespace LorbeRel.Teams.Domain.Api.Models
 
         public static bool operator ==(ServiceCredentials sc1, ServiceCredentials sc2)
         {
-            if (sc1 is null) return false;
+            if (sc1 is null) return sc2 is null;
             return sc1.Equals(sc2);
         }
 

@@ -7,7 +7,7 @@ namespace LorbeRel.Teams.Domain.Api.Models
 
         public static bool operator ==(UserInfo ue1, UserInfo ue2)
         {
-            if (ue1 is null) return false;
+            if (ue1 is null) return ue2 is null;
             return ue1.Equals(ue2);
         }
 

@@ -29,7 +29,7 @@ namespace LorbeRel.Teams.Domain.Exceptions.RemoteError
             string errorMessage,
             Dictionary<string, string> additionalInfo,
             Action<string, Exception> logAction)
-            : base(responseCode, errorCode, errorMessage, additionalInfo, logAction)
+            : base(ex, responseCode, errorCode, errorMessage, additionalInfo, logAction)
         {
         }
     }

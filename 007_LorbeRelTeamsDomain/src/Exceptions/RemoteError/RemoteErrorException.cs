@@ -84,7 +84,7 @@ namespace LorbeRel.Teams.Domain.Exceptions.RemoteError
 
         public override string ToString()
         {
-            // The result is cached on first call, as with Message.
+            // The result is cached, as with Message, once the exception has been thrown.
             if (_toString != null)
             {
                 return _toString;
@@ -107,7 +107,9 @@ namespace LorbeRel.Teams.Domain.Exceptions.RemoteError
                 infoBuilder.AppendLine("   " + pair.Key + ": " + pair.Value);
             }
 
-            return _toString = infoBuilder.ToString();
+            // Cached only once thrown, so text built before, as by the log in the constructor,
+            // cannot hide the stack trace.
+            return StackTrace == null ? infoBuilder.ToString() : _toString = infoBuilder.ToString();
         }
     }
 }
