@@ -20,6 +20,12 @@ using Xunit;
 
 namespace LorbeRel.Teams.Tests.Infrastructure
 {
+    /// <summary>
+    /// In one collection with the other harness tests: each harness has its own LiteDB file, but
+    /// LiteDB's global mapper, which the repository configures, is not safe for first use from
+    /// parallel threads (the app has one repository, whose calls run one at a time).
+    /// </summary>
+    [Collection("LiteDB")]
     public class B2BApiTests : IDisposable
     {
         private const string Tokens = @"{""token"": ""token-1"", ""renew_token"": ""renew-1""}";

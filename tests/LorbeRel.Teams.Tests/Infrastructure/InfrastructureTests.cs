@@ -25,6 +25,7 @@ using Xunit;
 
 namespace LorbeRel.Teams.Tests.Infrastructure
 {
+    [Collection("LiteDB")]
     public class InfrastructureTests : IDisposable
     {
         private readonly InfrastructureHarness _h = new InfrastructureHarness();
