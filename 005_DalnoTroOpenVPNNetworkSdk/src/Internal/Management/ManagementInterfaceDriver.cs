@@ -14,6 +14,11 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
     /// </summary>
     internal class ManagementInterfaceDriver
     {
+        /// <summary>
+        /// The management password prompt, the one text OpenVPN ends with no line break.
+        /// </summary>
+        internal const string PasswordPrompt = "ENTER PASSWORD:";
+
         private readonly IManagementStream _managementStream;
         private readonly Action<string> _logAction;
         private readonly Action<string, Exception> _logErrorAction;
@@ -108,7 +113,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
 
             // Order matters: the ">STATE" branch returns early, and every other message is also
             // checked for known errors.
-            if (message.StartsWith("ENTER PASSWORD:"))
+            if (message.StartsWith(PasswordPrompt))
                 await EnterPassword();
             else if (message.StartsWithIgnoringCase(">HOLD"))
                 await Hold();

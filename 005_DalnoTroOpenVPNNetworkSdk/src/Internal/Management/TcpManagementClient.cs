@@ -71,7 +71,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
             // Only text followed by a line break is a whole line, but for the management password
             // prompt, which OpenVPN ends with none. Other text waits for the rest of its line;
             // empty lines are dropped.
-            _partialLine = lines.Last().StartsWith("ENTER PASSWORD:") ? "" : lines.Last();
+            _partialLine = lines.Last().StartsWith(ManagementInterfaceDriver.PasswordPrompt) ? "" : lines.Last();
             foreach (var line in lines.Take(_partialLine.Length == 0 ? lines.Length : lines.Length - 1).Where(line => line.Length > 0))
                 _messagesQueue.Enqueue(line);
 
