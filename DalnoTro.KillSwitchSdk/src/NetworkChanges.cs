@@ -34,16 +34,16 @@ namespace DalnoTro.KillSwitchSdk
                 .WithLog((msg, ex) => _logger.Invoke($"AddressChangedCallback-> Error: {msg}. Exception: {ex}."))
                 .RetryOn(ex => ex is NetworkInformationException);
 
-            NetworkChange.NetworkAddressChanged += NetworkChangedCallbackAsync;
+            NetworkChange.NetworkAddressChanged += NetworkChangedCallback;
         }
 
         public event EventHandler AdapterUp;
 
         /// <summary>
-        /// Runs synchronously despite its name. Any adapter change that still lists a match fires
+        /// Runs synchronously. Any adapter change that still lists a match fires
         /// the event again, not only the first appearance.
         /// </summary>
-        private void NetworkChangedCallbackAsync(object sender, EventArgs e)
+        private void NetworkChangedCallback(object sender, EventArgs e)
         {
             _networkInterfaceRetry.IgnoreIfAllFail(() =>
             {
