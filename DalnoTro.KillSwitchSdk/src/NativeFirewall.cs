@@ -24,7 +24,7 @@ namespace DalnoTro.KillSwitchSdk
         /// Returns zero or a status code; 901 and 902 are treated as success by the caller.
         /// </summary>
         [DllImport("DalnoTro.Firewall.dll", SetLastError = true, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int BlockNonVpnTraffic(string[] strings, int count, int allowedPort, bool isLanAccessEnabled);
+        public static extern int BlockNonVpnTraffic(string[] appToExcept, int count, int allowedPort, bool isLanAccessEnabled);
 
         [DllImport("DalnoTro.Firewall.dll", SetLastError = true, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern int StopBlockingTraffic();
