@@ -25,7 +25,7 @@ namespace DalnoTro.IkeV2NetworkSdk
 		public event EventHandler<(IkeV2ErrorType error, int? rasErrorCode, string message, Option<T> Tag)> ErrorOccured;
 		public event EventHandler<(IkeV2State connectionState, Option<T> tag)> VpnStateChanged;
 
-		private readonly WinProcess _winProccess = new WinProcess();
+		private readonly WinProcess _winProcess = new WinProcess();
 		private readonly IpSecConfig _ipSecConfig = new IpSecConfig(new WinProcess());
 
 		private readonly RasPhoneBook _phoneBook = new RasPhoneBook();
@@ -465,8 +465,8 @@ namespace DalnoTro.IkeV2NetworkSdk
 			// Any status other than UntrustedRoot (expired, revoked and so on)
 			// rejects the server outright. Only a chain whose sole problem is an unknown root is
 			// retried after installing the bundled root.
-			var validationResultExceptUnstrustedRoot = chain.ChainStatus.Any(s => s.Status != X509ChainStatusFlags.UntrustedRoot);
-			if (validationResultExceptUnstrustedRoot)
+			var failsOtherThanUntrustedRoot = chain.ChainStatus.Any(s => s.Status != X509ChainStatusFlags.UntrustedRoot);
+			if (failsOtherThanUntrustedRoot)
 			{
 				return false;
 			}
@@ -684,7 +684,7 @@ namespace DalnoTro.IkeV2NetworkSdk
 
 		private async Task RemoveDnsEntry(IPAddress ip)
 		{
-			await _winProccess.RunProcess("netsh", $"dnsclient delete dnsserver \"{_entryName}\" {ip}", output => { }, _logErrorAction);
+			await _winProcess.RunProcess("netsh", $"dnsclient delete dnsserver \"{_entryName}\" {ip}", output => { }, _logErrorAction);
 		}
 
 		private async Task<NetworkInterface[]> GetAllNetworkInterfaces()
