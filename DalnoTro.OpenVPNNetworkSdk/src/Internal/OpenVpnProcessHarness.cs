@@ -49,7 +49,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal
             _logErrorAction = logErrorAction ?? ((_, _) => { });
         }
 
-        public async Task StartNewProcess(ManagementPortGenerator managementPort,
+        public async Task StartNewProcess(ManagementPortGenerator managementPortGenerator,
             Option<string> managementPassword, string configContent, CancellationToken cancellationToken)
         {
             // Reset before the new process starts, so a value left from the previous connection is
@@ -58,7 +58,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal
             _lastServerEndpoint = null;
             // The previous connection's process has ended by now; its handle and pipes are freed.
             _lastProcess?.Dispose();
-            _lastProcess = CreateOpenVpnProcess(managementPort, managementPassword.HasValue);
+            _lastProcess = CreateOpenVpnProcess(managementPortGenerator, managementPassword.HasValue);
             try
             {
                 StartProcess(_lastProcess, configContent);
@@ -240,7 +240,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal
                 .SequenceEqual(pattern);
         }
 
-        private Process CreateOpenVpnProcess(ManagementPortGenerator managementPort,
+        private Process CreateOpenVpnProcess(ManagementPortGenerator managementPortGenerator,
             bool usePasswordProtectedManagement)
         {
             var process = new Process
@@ -276,7 +276,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal
                 => _logAction(
                     $"OpenVPN process (id: { ((Process)s).Id }) exited with exit code {((Process)s).ExitCode}");
             var processArgs = CreateOpenVpnProcessArgs(_openVpnOptions.ManagementHost,
-                managementPort.CurrentPort, _openVpnOptions.PluginPath, usePasswordProtectedManagement);
+                managementPortGenerator.CurrentPort, _openVpnOptions.PluginPath, usePasswordProtectedManagement);
             process.StartInfo.Arguments = String.Join(" ", processArgs);
             return process;
         }

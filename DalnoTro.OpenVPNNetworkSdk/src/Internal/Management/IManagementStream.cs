@@ -5,7 +5,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
 {
     internal interface IManagementStream
     {
-        Task Connect(string host, ManagementPortGenerator port, CancellationToken cancellationToken);
+        Task Connect(string host, ManagementPortGenerator portGenerator, CancellationToken cancellationToken);
         Task WriteLine(string message);
         /// <summary>
         /// The TCP implementation returns null when the socket yields no data.

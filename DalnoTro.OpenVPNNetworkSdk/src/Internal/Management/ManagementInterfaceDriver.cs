@@ -44,13 +44,13 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
         }
 
         public async Task ConnectToOpenVpnProcess(string host, Option<string> managementPassword,
-            ManagementPortGenerator port, CancellationToken cancellationToken)
+            ManagementPortGenerator portGenerator, CancellationToken cancellationToken)
         {
             _managementPassword = managementPassword;
             // Dropping any earlier connection and resetting the flags lets the handshake chain run
             // again for a new process.
             _managementStream.Disconnect();
-            await _managementStream.Connect(host, port, cancellationToken);
+            await _managementStream.Connect(host, portGenerator, cancellationToken);
             _holdListeningEnabled = true;
             _successEchoNotificationsListeningEnabled = true;
             _successStateNotificationsListeningEnabled = true;

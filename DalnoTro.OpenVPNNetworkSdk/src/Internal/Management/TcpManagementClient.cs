@@ -29,12 +29,12 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
             _tcpClientFactory = () => new TcpClient();
         }
 
-        public async Task Connect(string host, ManagementPortGenerator port, CancellationToken cancellationToken)
+        public async Task Connect(string host, ManagementPortGenerator portGenerator, CancellationToken cancellationToken)
         {
             // A client left by a failed attempt is closed before the retry replaces it.
             _tcpClient?.Close();
             _tcpClient = _tcpClientFactory();
-            await _tcpClient.ConnectAsync(host, port.CurrentPort);
+            await _tcpClient.ConnectAsync(host, portGenerator.CurrentPort);
             // Cancellation is checked only after the connect finishes, so the token cannot
             // interrupt a pending connect.
             cancellationToken.ThrowIfCancellationRequested();
