@@ -66,7 +66,7 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
             // returns null.
             if (string.IsNullOrEmpty(message)) return null;
 
-            var lines = (_partialLine + message).Split(new[] {Environment.NewLine}, StringSplitOptions.None).ToArray();
+            var lines = (_partialLine + message).Split(new[] {Environment.NewLine}, StringSplitOptions.None);
 
             // Only text followed by a line break is a whole line, but for the management password
             // prompt, which OpenVPN ends with none. Other text waits for the rest of its line;
