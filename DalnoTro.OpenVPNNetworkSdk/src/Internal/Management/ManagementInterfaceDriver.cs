@@ -135,6 +135,10 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
             return IsKnownError(message);
         }
 
+        /// <summary>
+        /// Example: "&gt;FATAL:..." or "MANAGEMENT: ... failed" ends the loop and raises
+        /// ErrorMessageReceived.
+        /// </summary>
         private bool IsKnownError(string message)
         {
             if (message.StartsWithIgnoringCase(">PASSWORD:Verification Failed: 'Auth'"))
@@ -163,10 +167,6 @@ namespace DalnoTro.OpenVPNNetworkSdk.Internal.Management
             return false;
         }
 
-        /// <summary>
-        /// Example: "&gt;FATAL:..." or "MANAGEMENT: ... failed" ends the loop and raises
-        /// ErrorMessageReceived.
-        /// </summary>
         private async Task SendTerminationSignal() => await SendMessage("signal SIGTERM");
 
         private async Task EnterPassword()
