@@ -42,7 +42,7 @@ namespace DalnoTro.OpenVPNNetworkSdk
         {
             // On an unsupported architecture the default path is null. ProcessName is then null as
             // well.
-            ExecutablePath = executablePath ?? GetDefaultExectuablePath();
+            ExecutablePath = executablePath ?? GetDefaultExecutablePath();
             // This value is fixed and not configurable, so the management interface always listens
             // on the loopback address.
             ManagementHost = "127.0.0.1"; // only allow localhost for management interface
@@ -115,7 +115,7 @@ namespace DalnoTro.OpenVPNNetworkSdk
         /// Returns null instead of throwing when the architecture has no resource folder. Example:
         /// x64 gives BaseDirectory\Resources\amd64\openvpn.exe.
         /// </summary>
-        internal static string GetDefaultExectuablePath()
+        internal static string GetDefaultExecutablePath()
         {
             if (PlatformCompatibility.TryGetDefaultFolderBasedOnArchitecture(out var folder))
                 return Path.Combine(AppDomain.CurrentDomain.BaseDirectory!, "Resources", folder, "openvpn.exe");
