@@ -165,10 +165,10 @@ namespace LorbeRel.Teams.VpnService.Boot
         /// </summary>
         private string GetOpenVpnBinaryPath()
         {
-            var is64BitOperatingSystem = Environment.Is64BitOperatingSystem ? 64 : 32;
+            var osBitness = Environment.Is64BitOperatingSystem ? 64 : 32;
             return Path.Combine(Path.GetDirectoryName(EntryAssemblyInfo.Location),
                 "Resources",
-                $"{is64BitOperatingSystem}bit",
+                $"{osBitness}bit",
                 "openvpn-lorberelteams.exe");
         }
 
