@@ -127,11 +127,11 @@ namespace LorbeRel.Teams.VpnService.Vpn.OpenVpn
             }
         }
 
-        private OpenVpnError Map((OpenVpnErrorType type, string ex, Option<VpnStateGatewayInfo> vpnStateGatewayInfo) e) =>
+        private OpenVpnError Map((OpenVpnErrorType type, string message, Option<VpnStateGatewayInfo> vpnStateGatewayInfo) e) =>
             new OpenVpnError
             {
                 VpnError = Map(e.type),
-                ErrorMsg = e.ex,
+                ErrorMsg = e.message,
                 VpnStateGatewayInfo = (VpnStateGatewayInfo)e.vpnStateGatewayInfo
             };
     }
