@@ -69,7 +69,7 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
                 g.DisplayName,
                 g.GatewayId,
                 Map(g.Type),
-                MapTransportProtocol(g.VpnProtocol),
+                MapTechnology(g.VpnProtocol),
                 g.ConnectAttemptId);
         }
         
@@ -123,7 +123,7 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
             throw new NotImplementedException($@"Got unknown {nameof(GatewayType)}: {t}.");
         }
 
-        private static Domain.Api.Models.VpnTechnology MapTransportProtocol(VpnTechnology t)
+        private static Domain.Api.Models.VpnTechnology MapTechnology(VpnTechnology t)
         {
             switch (t)
             {
