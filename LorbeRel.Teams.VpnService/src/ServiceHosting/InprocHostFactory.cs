@@ -5,7 +5,7 @@ using LorbeRel.Teams.VpnService.Log;
 namespace LorbeRel.Teams.VpnService.ServiceHosting
 {
     /// <summary>
-    /// The service side of 008's InprocChannelFactory: the same address and binding.
+    /// The service side of LorbeRel.Teams.Infrastructure's InprocChannelFactory: the same address and binding.
     /// </summary>
     public class InprocHostFactory
     {

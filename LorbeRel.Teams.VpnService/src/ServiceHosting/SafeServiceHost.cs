@@ -4,7 +4,7 @@ using System.ServiceModel;
 namespace LorbeRel.Teams.VpnService.ServiceHosting
 {
     /// <summary>
-    /// The service side of 008's SafeChannel: closing never leaves the host half open.
+    /// The service side of LorbeRel.Teams.Infrastructure's SafeChannel: closing never leaves the host half open.
     /// </summary>
     public class SafeServiceHost : IDisposable
     {

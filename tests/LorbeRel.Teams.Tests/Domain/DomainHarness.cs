@@ -255,7 +255,7 @@ namespace LorbeRel.Teams.Tests.Domain
     /// <summary>
     /// The B2B web API: fixed answers the test can change, calls recorded in the harness log.
     /// Signing in stores tokens and signing out deletes them and publishes TokensDeletedEvent, as
-    /// 008's token storage does.
+    /// LorbeRel.Teams.Infrastructure's token storage does.
     /// </summary>
     internal sealed class FakeApi : IB2BAuthenticationApi, IB2BUserApi, IB2BGatewaysApi, IB2BIpApi
     {

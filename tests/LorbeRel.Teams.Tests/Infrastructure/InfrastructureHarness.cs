@@ -26,7 +26,7 @@ using LorbeRel.Teams.Tests.Domain;
 namespace LorbeRel.Teams.Tests.Infrastructure
 {
     /// <summary>
-    /// 008's classes registered as 006's InfrastructureModule registers them (that module reads
+    /// LorbeRel.Teams.Infrastructure's classes registered as 006's InfrastructureModule registers them (that module reads
     /// WPF's SystemParameters and 006's StageMapper, so it cannot be linked here), with the
     /// domain of DomainModule, the B2B API served by <see cref="ApiServer"/> on 127.0.0.1 and the
     /// settings in a temporary LiteDB file.
