@@ -16,8 +16,8 @@ namespace LorbeRel.Teams.Infrastructure.KillSwitch
     /// </summary>
     public class KillSwitchService : ServiceChannelOneWay<ServiceContracts.KillSwitch.IKillSwitchService>, Domain.KillSwitch.IKillSwitchService
     {
-        public KillSwitchService(IEvents events, ILog log, IInprocChannelFactory chanelFactory)
-            : base(events, log, chanelFactory, "LorbeRelTeams/KillSwitchService")
+        public KillSwitchService(IEvents events, ILog log, IInprocChannelFactory channelFactory)
+            : base(events, log, channelFactory, "LorbeRelTeams/KillSwitchService")
         {
         }
 

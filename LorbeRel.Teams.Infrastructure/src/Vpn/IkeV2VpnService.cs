@@ -15,8 +15,8 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
         ServiceChannelWithCallback<IIkeV2Service>,
         IIkeV2EventsCallback
     {
-        public IkeV2VpnService(IEvents events, ILog log, IInprocChannelFactory chanelFactory) 
-            : base(events, log, chanelFactory, "LorbeRelTeams/IkeV2VpnService")
+        public IkeV2VpnService(IEvents events, ILog log, IInprocChannelFactory channelFactory) 
+            : base(events, log, channelFactory, "LorbeRelTeams/IkeV2VpnService")
         {
         }
         

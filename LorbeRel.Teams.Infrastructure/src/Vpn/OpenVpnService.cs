@@ -15,8 +15,8 @@ namespace LorbeRel.Teams.Infrastructure.Vpn
         ServiceChannelWithCallback<IOpenVpnService>,
         IOpenVpnEventsCallback
     {
-        public OpenVpnService(IEvents events, ILog log, IInprocChannelFactory chanelFactory) 
-            : base(events, log, chanelFactory, "LorbeRelTeams/OpenVpnService")
+        public OpenVpnService(IEvents events, ILog log, IInprocChannelFactory channelFactory) 
+            : base(events, log, channelFactory, "LorbeRelTeams/OpenVpnService")
         {
         }
      
