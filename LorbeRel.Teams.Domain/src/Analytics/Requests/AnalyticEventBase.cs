@@ -29,9 +29,9 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
             }
         }
 
-        public override string Category => "Auto-connect";
+        public override string Category => Analytics.Category.AutoConnect;
 
-        public override string Action => "When using untrusted WiFi";
+        public override string Action => AppAction.WhenUntrustedWiFi;
 
         public override string Label { get; }
     }
@@ -52,9 +52,9 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
             }
         }
 
-        public override string Category => "Auto-connect";
+        public override string Category => Analytics.Category.AutoConnect;
 
-        public override string Action => "Select the Gateway";
+        public override string Action => AppAction.SelectGateway;
 
         public override string Label { get; }
     }
@@ -66,9 +66,9 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
             Label = $"Disable 2FA method: `{type}`";
         }
 
-        public override string Category => "2FA";
+        public override string Category => Analytics.Category.Mfa;
 
-        public override string Action => "Disable 2FA";
+        public override string Action => AppAction.DisableMfa;
 
         public override string Label { get; }
     }
@@ -80,9 +80,9 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
             Label = $"Open login with 2FA code prompt using method: `{type}`";
         }
 
-        public override string Category => "2FA";
+        public override string Category => Analytics.Category.Mfa;
 
-        public override string Action => "Open login with 2FA code prompt";
+        public override string Action => AppAction.OpenLoginMfaCodePrompt;
 
         public override string Label { get; }
     }
@@ -94,9 +94,9 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
             Label = isSuccessful ? $"2FA code verification successful using method: `{type}`" : $"2FA code verification unsuccessful using method: `{type}`";
         }
 
-        public override string Category => "2FA";
+        public override string Category => Analytics.Category.Mfa;
 
-        public override string Action => "Login with 2FA";
+        public override string Action => AppAction.LoginMfa;
 
         public override string Label { get; }
     }
@@ -108,12 +108,12 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
             Label = isSetupSelected ? $"Setup alternative 2FA method: `{type}`" : $"Skip alternative 2FA method setup with method: `{type}`";
         }
 
-        public override string Category => "2FA";
+        public override string Category => Analytics.Category.Mfa;
 
         /// <summary>
         /// The trailing space is part of the value sent.
         /// </summary>
-        public override string Action => "Enable alternative 2FA method prompt ";
+        public override string Action => AppAction.EnableAlternativeMfaPrompt;
 
         public override string Label { get; }
     }
@@ -132,9 +132,9 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
             }
         }
 
-        public override string Category => "Login";
+        public override string Category => Analytics.Category.Login;
 
-        public override string Action => "Login with Azure AD";
+        public override string Action => AppAction.WithAzure;
 
         public override string Label { get; }
     }
@@ -153,9 +153,9 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
             }
         }
 
-        public override string Category => "Login";
+        public override string Category => Analytics.Category.Login;
 
-        public override string Action => "Login with Okta";
+        public override string Action => AppAction.WithOkta;
 
         public override string Label { get; }
     }
@@ -165,18 +165,18 @@ namespace LorbeRel.Teams.Domain.Analytics.Requests
     /// </summary>
     public class MfaSetupRequired : AnalyticEventBase
     {
-        public override string Category => "Login";
+        public override string Category => Analytics.Category.Login;
 
-        public override string Action => "2FA setup required";
+        public override string Action => AppAction.MfaSetupRequired;
 
         public override string Label => null;
     }
 
     public class MfaAuthRequired : AnalyticEventBase
     {
-        public override string Category => "Login";
+        public override string Category => Analytics.Category.Login;
 
-        public override string Action => "2FA auth required";
+        public override string Action => AppAction.MfaAuthRequired;
 
         public override string Label => null;
     }
