@@ -91,14 +91,14 @@ namespace LorbeRel.Teams.Domain.AutoConnect
             // True only when the current SSID was trusted before and is missing from the new list,
             // so it has just become untrusted. A null list here means settings were not loaded
             // yet.
-            var isCurrentWiFiTrusted = _currentWiFiSsid.HasValue && _trustedNetworks != null && _trustedNetworks.Except(e.TrustedWiFis)
+            var hasCurrentWiFiBecomeUntrusted = _currentWiFiSsid.HasValue && _trustedNetworks != null && _trustedNetworks.Except(e.TrustedWiFis)
                 .Contains(_currentWiFiSsid.Value);
             var wasLoadedFirstTime = _trustedNetworks == null;
 
             _trustedNetworks = e.TrustedWiFis;
             // Networks newly added to the trusted list never trigger a connect. Only a network
             // dropping out of the list does, or the first load.
-            if (isCurrentWiFiTrusted || wasLoadedFirstTime)
+            if (hasCurrentWiFiBecomeUntrusted || wasLoadedFirstTime)
             {
                 await WiFiAutoConnectIfCorrectState();
             }
@@ -149,10 +149,10 @@ namespace LorbeRel.Teams.Domain.AutoConnect
         {
             // Picks the nearest private gateway, otherwise the nearest shared one. With no match
             // the result is null, which becomes None.
-            var defaultPrivateGateway =
+            var defaultGateway =
                 e.GatewaysOrderedByDistance.FirstOrDefault(x => x.Type == GatewayType.Private) ??
                 e.GatewaysOrderedByDistance.FirstOrDefault(x => x.Type == GatewayType.Shared);
-            _autoConnectDefaultGateway = defaultPrivateGateway;
+            _autoConnectDefaultGateway = defaultGateway;
         });
 
         public Task Handle(VpnProtocolSettingChangedEvent e) => SyncTask.Run(() =>
