@@ -37,7 +37,7 @@ using Xunit;
 namespace LorbeRel.Teams.Tests.Domain
 {
     /// <summary>
-    /// The domain as 006's DomainModule registers it and the auto-subscription module subscribes
+    /// The domain as LorbeRel.Teams's DomainModule registers it and the auto-subscription module subscribes
     /// it, with in-memory stand-ins for the infrastructure (API, repository, VPN adapters, timers).
     /// Every listener is created up front, as the app's start does.
     /// </summary>
@@ -72,7 +72,7 @@ namespace LorbeRel.Teams.Tests.Domain
             builder.RegisterModule<DomainModule>();
             builder.RegisterModule<EventAggregationAutoSubscriptionModule>();
             builder.RegisterType<EventAggregator>().As<IEvents>().SingleInstance();
-            // Registered by 006's InfrastructureModule, which needs WPF.
+            // Registered by LorbeRel.Teams's InfrastructureModule, which needs WPF.
             builder.RegisterType<Uid>().AsImplementedInterfaces().SingleInstance();
             builder.RegisterInstance(Repository).As<IRepository>();
             builder.RegisterInstance(Api).AsImplementedInterfaces();
@@ -255,7 +255,7 @@ namespace LorbeRel.Teams.Tests.Domain
     /// <summary>
     /// The B2B web API: fixed answers the test can change, calls recorded in the harness log.
     /// Signing in stores tokens and signing out deletes them and publishes TokensDeletedEvent, as
-    /// 008's token storage does.
+    /// LorbeRel.Teams.Infrastructure's token storage does.
     /// </summary>
     internal sealed class FakeApi : IB2BAuthenticationApi, IB2BUserApi, IB2BGatewaysApi, IB2BIpApi
     {
