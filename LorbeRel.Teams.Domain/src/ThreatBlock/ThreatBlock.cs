@@ -43,11 +43,11 @@ namespace LorbeRel.Teams.Domain.ThreatBlock
             // DNS servers are set before any reconnect, so the reconnect picks up the new servers.
             SetVpnDnsServers(e.NewValue);
             // A reconnect is skipped when this event or the previous one was forced.
-            var isForcedReconnection = e.IsForced || (_lastThreatBlockSettingChangedEvent?.IsForced ?? false);
+            var isForcedChange = e.IsForced || (_lastThreatBlockSettingChangedEvent?.IsForced ?? false);
 
             // Reconnects only when a gateway is active; with no active gateway only the DNS
             // servers change.
-            if (_currentConnection.ActiveGateway.HasValue && !isForcedReconnection)
+            if (_currentConnection.ActiveGateway.HasValue && !isForcedChange)
             {
                 await _vpn.Connect(_currentConnection.ActiveGateway.Value);
             }
