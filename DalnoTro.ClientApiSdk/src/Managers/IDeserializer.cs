@@ -8,6 +8,6 @@ namespace DalnoTro.ClientApiSdk.Managers
     /// </summary>
     public interface IDeserializer<T>
     {
-        Task<T> Deserialize(HttpResponseMessage responseBody);
+        Task<T> Deserialize(HttpResponseMessage response);
     }
 }
