@@ -6,7 +6,7 @@ namespace DalnoTro.ClientApiSdk.Extensions.Custom
     /// The class must implement this interface to pass handlers to HttpClientFactory.
     /// </summary>
     /// <example>
-    /// This sample shows how to create the IHttpClientHandlersFactory. It contains retry/circuit breaker mechanism
+    /// This sample shows how to create the ICustomHandlersFactory. It contains retry/circuit breaker mechanism
     /// <code>
     /// private class RequestHandlersFactory : ICustomHandlersFactory
     /// {
