@@ -80,7 +80,7 @@ namespace DalnoTro.ClientApiSdk.Extensions.Authentication
                 {
                     // The requested expiry is sent in UTC as "yyyy-MM-dd HH:mm:ss", for example a
                     // one-day duration at 10:00 UTC gives the next day at 10:00:00.
-                    content.Add("renew_expires_at", DateTime.UtcNow.Add(_configuration.RefreshTokenDuration.Value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                    content.Add("renew_expires_at", DateTime.UtcNow.Add(_configuration.RefreshTokenDuration.Value).ToString(ApiFormats.ClientApiFormats.DateTime, CultureInfo.InvariantCulture));
                 }
                 
                 var message = await _httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/v1/tokens/renew"){
