@@ -144,44 +144,44 @@ namespace LorbeRel.Teams
         }
         #region Bad Image Format Exception
 
-        private static ApplicationException WrapBadImageFormatException(BadImageFormatException bifex)
+        private static ApplicationException WrapBadImageFormatException(BadImageFormatException badImageFormatException)
         {
-            var fileName = bifex.FileName?.Split(' ', ',').FirstOrDefault();
-            var (size, cksum, fname) = GetAdditionalFileInfo(fileName + ".dll");
+            var fileName = badImageFormatException.FileName?.Split(' ', ',').FirstOrDefault();
+            var (size, checksum, fullName) = GetAdditionalFileInfo(fileName + ".dll");
             return new ApplicationException(
-                $"BadImageFormatException FileName: '{fname}'; Length: {size}; HResult: '{bifex.HResult:X}'; Crc: {cksum}",
-                bifex);
+                $"BadImageFormatException FileName: '{fullName}'; Length: {size}; HResult: '{badImageFormatException.HResult:X}'; Crc: {checksum}",
+                badImageFormatException);
         }
 
         private static (long size, string checksum, string fullName) GetAdditionalFileInfo(string fileName)
         {
-            // A size of -1 means the file was missing or unreadable, and cksum then holds the
+            // A size of -1 means the file was missing or unreadable, and checksum then holds the
             // reason.
             long size = -1;
-            string cksum;
-            string fname = fileName;
+            string checksum;
+            string fullName = fileName;
             try
             {
-                fname = GetFullPath(fileName);
-                var fileInfo = new System.IO.FileInfo(fname);
+                fullName = GetFullPath(fileName);
+                var fileInfo = new System.IO.FileInfo(fullName);
                 if (fileInfo.Exists)
                 {
                     size = fileInfo.Length;
                     using (var fs = fileInfo.OpenRead())
                     using (var md5 = System.Security.Cryptography.MD5.Create())
-                        cksum = BitConverter.ToString(md5.ComputeHash(fs));
+                        checksum = BitConverter.ToString(md5.ComputeHash(fs));
                 }
                 else
                 {
-                    cksum = $"{fname} doesn't exist";
+                    checksum = $"{fullName} doesn't exist";
                 }
             }
             catch (Exception ex) // ignore all errors
             {
                 LogException(ex);
-                cksum = ex.Message;
+                checksum = ex.Message;
             }
-            return (size, cksum, fname);
+            return (size, checksum, fullName);
         }
 
         private static string GetFullPath(string fileName)
