@@ -53,7 +53,7 @@ namespace LorbeRel.Teams.Boot.Modules
 					.Append(
 						new ResolvedParameter(
 							(parameter, context) => parameter.ParameterType == typeof(ILog),
-							(p, i) => CreateLogFor(i, typeName))));
+							(parameter, context) => CreateLogFor(context, typeName))));
 
 			next(c);
 		}
