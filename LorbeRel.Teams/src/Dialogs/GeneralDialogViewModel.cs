@@ -188,9 +188,9 @@ namespace LorbeRel.Teams.Dialogs
         /// A member access gives the member name and a method call gives the method name. Otherwise
         /// the lambda's own name is used, or "NULL" when there is none.
         /// </summary>
-        private string GetPropertyName(Expression<Func<string>> description)
+        private string GetPropertyName(Expression<Func<string>> expression)
         {
-            var exp = description?.Body;
+            var exp = expression?.Body;
 
             if (exp is MemberExpression member)
             {
@@ -202,7 +202,7 @@ namespace LorbeRel.Teams.Dialogs
                 return methodCall.Method.Name;
             }
 
-            return description?.Name ?? "NULL";
+            return expression?.Name ?? "NULL";
         }
     }
 }
