@@ -93,18 +93,18 @@ namespace LorbeRel.Teams.General.Screens
                     return;
                 }
 
-                var previousErrors = _associatedProperties;
+                var previousProperties = _associatedProperties;
                 _associatedProperties = value;
 
                 // The old set is notified so that fields that lose the association drop the main
                 // error. The new set is notified so that newly linked fields pick it up.
-                previousErrors
+                previousProperties
                     .Apply(p => ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(p)));
 
                 _associatedProperties
                     .Apply(p => ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(p)));
 
-                if (previousErrors.Length == 0 || _associatedProperties.Length == 0)
+                if (previousProperties.Length == 0 || _associatedProperties.Length == 0)
                 {
                     // Since we are doing the validation on the view model level, we can choose the properties
                     // we will be giving notifications for. But architecture of the wpf core engine sets this
