@@ -17,7 +17,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods.Password
             // Clearing the box on unload keeps the typed password from surviving after the screen
             // closes.
             Unloaded += OnUnloaded; //need to handle it here because of the password
-            Loaded += OnFirstLoad;
+            Loaded += OnLoaded;
 
             DataContextChanged += (sender, args) =>
                 {
@@ -60,7 +60,7 @@ namespace LorbeRel.Teams.Authentication.LoginMethods.Password
         /// <summary>
         /// This runs on every Loaded event, not only the first.
         /// </summary>
-        private void OnFirstLoad(object sender, RoutedEventArgs args)
+        private void OnLoaded(object sender, RoutedEventArgs args)
         {
             Username.Focus();
         }
