@@ -163,13 +163,13 @@ namespace LorbeRel.Teams.Settings
             // A second disable is ignored until the first finishes.
             if (BusyMfaType.HasValue) return;
 
-            GeneralDialogViewModel dialogs;
+            GeneralDialogViewModel dialog;
             // Checks the filtered list, so recovery codes do not count as another enabled method.
             // If 2FA is forced and this is the last method, the warning changes because disabling
             // it ends in sign-out.
             if (_isMfaForced && !MfaConfigurationItems.Any(x => x.Enabled && x.Method != mfaType))
             {
-                dialogs = new GeneralDialogViewModel(
+                dialog = new GeneralDialogViewModel(
                     title: () => Texts.Disable2faLastForcedConfirmTitle,
                     description: () => Texts.Disable2faLastForcedConfirmDescription,
                     primaryButtonText: () => Texts.ButtonIUnderstand,
@@ -192,7 +192,7 @@ namespace LorbeRel.Teams.Settings
                         throw new NotSupportedException($"{nameof(AccountSettingsViewModel)} has no disable case for {mfaType}");
                 }
 
-                dialogs = new GeneralDialogViewModel(
+                dialog = new GeneralDialogViewModel(
                     title: () => Texts.DialogTitleAreYouSure,
                     description: messageExpression,
                     primaryButtonText: () => Texts.ButtonYes,
@@ -200,7 +200,7 @@ namespace LorbeRel.Teams.Settings
                     primaryButtonAction: disableAction);
             }
 
-            _dialogs.Show(dialogs);
+            _dialogs.Show(dialog);
         }
 
         private async Task DisableMfaMethod(MfaType mfaType)
