@@ -81,9 +81,7 @@ namespace LorbeRel.Teams.Settings
                 var oldValue = _autoConnectGateway;
                 // Set returns false for an equal value, so reselecting the current gateway makes
                 // no server call.
-                var willSet = Set(ref _autoConnectGateway, value);
-                
-                if (willSet)
+                if (Set(ref _autoConnectGateway, value))
                 {
                     SetGateway();
 
