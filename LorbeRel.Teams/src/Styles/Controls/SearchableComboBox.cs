@@ -117,8 +117,8 @@ namespace LorbeRel.Teams.Styles.Controls
 
             // PropertyChanged makes filtering follow every keystroke instead of waiting for focus
             // loss.
-            var searchText = new Binding("SearchText") { Source = this, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged };
-            BindingOperations.SetBinding(tb, TextBox.TextProperty, searchText);
+            var searchTextBinding = new Binding("SearchText") { Source = this, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged };
+            BindingOperations.SetBinding(tb, TextBox.TextProperty, searchTextBinding);
 
             // Focus is queued through the dispatcher because the popup content may not accept
             // focus while DropDownOpened is still being raised.
