@@ -19,7 +19,7 @@ namespace LorbeRel.Teams.TrayIcon
         /// Starts false, so no balloon is shown until an AreVpnNotificationsEnabledChangedEvent
         /// with true arrives.
         /// </summary>
-        private bool _areVpnNotificationsEnabledChangedEvent;
+        private bool _areVpnNotificationsEnabled;
 
         public TrayIconView()
         {
@@ -37,33 +37,33 @@ namespace LorbeRel.Teams.TrayIcon
 
         public Task Handle(AreVpnNotificationsEnabledChangedEvent e) => SyncTask.Run(() =>
         {
-            _areVpnNotificationsEnabledChangedEvent = e.NewValue;
+            _areVpnNotificationsEnabled = e.NewValue;
         });
 
         public Task Handle(VpnStateNotifyEvent e) => SyncTask.Run(() =>
         {
             // Balloons are skipped when notifications are off, the view model is missing, or the
             // main window is active.
-            if (!_areVpnNotificationsEnabledChangedEvent || !(DataContext is TrayIconViewModel viewModel) || viewModel.IsMainWindowActive)
+            if (!_areVpnNotificationsEnabled || !(DataContext is TrayIconViewModel viewModel) || viewModel.IsMainWindowActive)
             {
                 return;
             }
 
             // With no gateway info, the notice texts are formatted with an empty gateway name.
-            var textIfGatewayDisappears = e.VpnStateChangedEvent.VpnStateGatewayInfo.HasValue
+            var gatewayName = e.VpnStateChangedEvent.VpnStateGatewayInfo.HasValue
                                           ? e.VpnStateChangedEvent.VpnStateGatewayInfo.Value.DisplayName
                                           : string.Empty;
 
             switch (e.VpnStateChangedEvent.State)
             {
                 case Domain.Vpn.Models.VpnState.Disconnected:
-                    ShowBalloon(string.Format(Texts.NotificationDisconnected, textIfGatewayDisappears), Texts.NotificationDisconnectedDescription);
+                    ShowBalloon(string.Format(Texts.NotificationDisconnected, gatewayName), Texts.NotificationDisconnectedDescription);
                     break;
                 case Domain.Vpn.Models.VpnState.Connecting:
-                    ShowBalloon(string.Format(Texts.NotificationConnecting, textIfGatewayDisappears), Texts.NotificationConnectingDescription);
+                    ShowBalloon(string.Format(Texts.NotificationConnecting, gatewayName), Texts.NotificationConnectingDescription);
                     break;
                 case Domain.Vpn.Models.VpnState.Connected:
-                    ShowBalloon(string.Format(Texts.NotificationConnected, textIfGatewayDisappears), Texts.NotificationConnectedDescription);
+                    ShowBalloon(string.Format(Texts.NotificationConnected, gatewayName), Texts.NotificationConnectedDescription);
                     break;
                 // Other states show no balloon.
                 default:
